@@ -82,7 +82,7 @@ public class BufferRefill : Entity
     public BufferRefill(EntityData data, Vector2 offset)
     : base(data.Position + offset)
     {
-        Collider = Celeste.Mod.elrevik.Helpers.HitboxParser.Parse(data.String("Hitbox", "R,16,16,-8,-8"));
+        Collider = Helpers.HitboxParser.Parse(data.String("Hitbox", "R,16,16,-8,-8"));
         Add(new PlayerCollider(OnPlayer));
         respawnTime = data.Float("RespawnTime", 2.5f);
         oneUse = respawnTime < 0 ? true : false; // if respawnTime is negative, this is a one-use-only bufferrefill
@@ -242,7 +242,7 @@ public class BufferRefill : Entity
     {
         if (ExtendBuffer) doextend = true;
         // FreezeFrames counts 60 fps frames: 3 gives a 0.05 s freeze.
-        Celeste.Celeste.Freeze((float)FreezeFrames / 60);
+        Celeste.Freeze((float)FreezeFrames / 60);
         yield return null;
         level.Shake(0.3f);
         sprite.Visible = (flash.Visible = false);

@@ -37,7 +37,7 @@ public class DeathlessBerry : Strawberry
     {
         // Marked golden so Strawberry's golden handling applies.
         Golden = true;
-        Collider = Celeste.Mod.elrevik.Helpers.HitboxParser.Parse(data.String("Hitbox", "R,14,14,-7,-7"));
+        Collider = Helpers.HitboxParser.Parse(data.String("Hitbox", "R,14,14,-7,-7"));
         // Idle frames and collect frames, separated by ';'. Both parts must be present.
         string loop = data.String("LoopFramesList", "0-5,0-5,0-5,0-5,0-7;7-11");
         loops = loop.Split(';');

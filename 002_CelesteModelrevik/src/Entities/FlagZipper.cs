@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using MonoMod.Cil;
 using Celeste.Mod.Entities;
 using Monocle;
 using MonoMod.RuntimeDetour;

@@ -1,9 +1,6 @@
 using Microsoft.Xna.Framework;
 using Celeste.Mod.Entities;
 using Monocle;
-using MonoMod.Cil;
-using Mono.Cecil.Cil;
-using Mono.Cecil;
 using System.Runtime.CompilerServices;
 
 namespace Celeste.Mod.elrevik.Entities;

@@ -15,7 +15,7 @@ namespace Celeste.Mod.elrevik.Entities;
 /// components. Only one controller is kept per scene.
 /// </summary>
 [CustomEntity("ElreVik/LiftboostController")]
-[Tracked(inherit: false)]
+[Tracked(inherited: false)]
 public class LiftboostController : Entity {
     internal static bool Exists;
     internal Expression LiftboostExprX;

@@ -6,7 +6,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.RuntimeDetour;
-using MonoMod.Utils;
 using Celeste.Mod.Entities;
 using System.Reflection;
 using System.Runtime.CompilerServices;

@@ -5,7 +5,6 @@ using Celeste.Mod.Entities;
 using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using MonoMod.Utils;
 using Monocle;
 
 namespace Celeste.Mod.elrevik.Entities;

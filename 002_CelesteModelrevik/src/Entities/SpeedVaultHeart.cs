@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Monocle;
 using Celeste.Mod.Entities;
-using Celeste.Mod.elrevik.ModIntegration;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;

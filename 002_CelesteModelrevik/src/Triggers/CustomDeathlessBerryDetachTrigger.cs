@@ -2,6 +2,7 @@ using Celeste.Mod.Entities;
 using Celeste.Mod.elrevik.Entities;
 using Microsoft.Xna.Framework;
 using System.Collections;
+using Monocle;
 
 namespace Celeste.Mod.elrevik.Triggers;
 

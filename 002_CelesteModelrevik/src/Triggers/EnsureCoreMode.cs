@@ -4,7 +4,6 @@ using Celeste.Mod.Entities;
 using Celeste.Mod.elrevik.Entities;
 using Monocle;
 using Microsoft.Xna.Framework;
-using MonoMod.Utils;
 using NCalc;
 
 namespace Celeste.Mod.elrevik.Triggers;

@@ -6,8 +6,6 @@ using Microsoft.Xna.Framework;
 using Celeste.Mod.Entities;
 using Celeste.Mod.elrevik;
 using MonoMod.RuntimeDetour;
-using MonoMod.Utils;
-using static Celeste.Mod.UI.MainMenuSmallButton;
 
 namespace Celeste.Mod.elrevik.Triggers {
     enum KeepStrawberries {
