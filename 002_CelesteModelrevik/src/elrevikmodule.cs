@@ -42,6 +42,7 @@ public class elrevikModule : EverestModule {
         On.Celeste.Player.GetCurrentTrailColor -= Entities.DashTrailController.GetCurrentTrailColorHook;
         On.Monocle.VirtualButton.Update -= Entities.BufferRefill.VBUpdateHook;
         liftBoostHook?.Dispose();
+        liftBoostHook = null;
     }
 
     internal delegate Vector2 OrigLiftBoost(Player self);

@@ -36,7 +36,7 @@ public class LiftboostController : Entity {
     public override void Added(Scene scene) {
         // If another controller is already in the scene, this one removes itself so only one set
         // of expressions applies.
-        if (scene.Entities.FindFirst<LiftboostController>() != null) this.RemoveSelf();
+        if (scene.Entities.FindFirst<LiftboostController>() != this) this.RemoveSelf();
         base.Added(scene);
     }
 
@@ -64,6 +64,7 @@ public class LiftboostController : Entity {
     /// </summary>
     public override void SceneEnd(Scene scene) {
         liftBoostHook?.Dispose();
+        liftBoostHook = null;
         base.SceneEnd(scene);
         Exists = false;
     }

@@ -130,6 +130,7 @@ namespace Celeste.Mod.elrevik.Entities
         {
             // Ending the scene releases the shared hook.
             elrevikModule.liftBoostHook?.Dispose();
+            elrevikModule.liftBoostHook = null;
             base.SceneEnd(scene);
         }
 

@@ -143,6 +143,7 @@ namespace Celeste.Mod.elrevik.Entities
         public override void SceneEnd(Scene scene)
         {
             elrevikModule.liftBoostHook?.Dispose();
+            elrevikModule.liftBoostHook = null;
             base.SceneEnd(scene);
             Exists = false;
         }
