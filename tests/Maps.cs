@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using Elrevik.Game;
+using Xunit;
+
+// The game's state is static (one engine, one scene), so maps are played one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Elrevik.Tests;
 

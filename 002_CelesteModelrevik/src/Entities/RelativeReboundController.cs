@@ -58,7 +58,10 @@ public class RelativeReboundController : Entity
         // Only the first controller found in the scene is meant to stay; any later one removes
         // itself.
         if (scene.Entities.FindFirst<RelativeReboundController>() != this)
+        {
             RemoveSelf();
+            return;
+        }
         base.Added(scene);
 
         rrc = this;
@@ -79,7 +82,7 @@ public class RelativeReboundController : Entity
 
     public override void Removed(Scene scene)
     {
-        level = null;
+        if (rrc == this) level = null;
         base.Removed(scene);
     }
 

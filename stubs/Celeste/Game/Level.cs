@@ -1,6 +1,6 @@
-// Stand-in for the game's Level: loads a room's entities from the map (skipping DoNotLoad ids),
-// unloads all but Global ones, spawns the player, reloads the room a moment after a death, and
-// updates and renders its backdrops.
+// Stand-in for the game's Level: loads a room's entities from the map (skipping DoNotLoad ids; it
+// builds the game's own "strawberry", "goldenBerry" and "dashBlock" itself), unloads all but Global ones, spawns
+// the player, reloads the room a moment after a death, and updates and renders its backdrops.
 using System.Collections.Generic;
 using System.Linq;
 using Celeste.Mod;
@@ -42,7 +42,12 @@ public class Level : Scene {
         foreach (EntityData entityData in data.Entities.Concat(data.Triggers)) {
             EntityID id = new(data.Name, entityData.ID);
             if (Session.DoNotLoad.Contains(id)) continue;
-            Entity entity = Everest.LoadEntity(this, data, data.Position, entityData);
+            // The game's own berries and dash blocks; every other id is the mod loader's.
+            Entity entity = entityData.Name switch {
+                "strawberry" or "goldenBerry" => new Strawberry(entityData, data.Position, id),
+                "dashBlock" => new DashBlock(entityData, data.Position, id),
+                _ => Everest.LoadEntity(this, data, data.Position, entityData),
+            };
             if (entity == null) {
                 Logger.Log(LogLevel.Warn, "LoadLevel", $"unknown entity {entityData.Name} (id {entityData.ID}) in room {data.Name}");
                 continue;
