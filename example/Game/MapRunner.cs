@@ -57,25 +57,25 @@ public class MapRunner {
         // Everest has loaded the SpeedrunTool mod, whose export other mods reach by ModInterop.
         typeof(SaveLoadExports).ModInterop();
         StateManager.ClearState();
+        GFX.Game.Asked.Clear();
         foreach (VirtualButton button in Input.Buttons) button.bufferCounter = 0f;
 
+        JsonElement s = Get(map, "session");
+        AreaKey area = new(Int(s, "area"), Get(s, "mode").ValueKind == JsonValueKind.String ? Enum.Parse<AreaMode>(Get(s, "mode").GetString()) : AreaMode.Normal);
         JsonElement saveData = Get(map, "saveData");
         SaveData.Instance = new SaveData { CheatMode = Get(saveData, "cheatMode").ValueKind == JsonValueKind.True };
-        AreaModeStats stats = SaveData.Instance.Area(0).Modes[0];
+        AreaModeStats stats = SaveData.Instance.Area(area.ID).Modes[(int) area.Mode];
         stats.Completed = Get(saveData, "completed").ValueKind == JsonValueKind.True;
-        foreach (JsonElement berry in Items(Get(saveData, "strawberries"))) {
-            string[] parts = berry.GetString().Split(':');
-            stats.Strawberries.Add(new EntityID(parts[0], int.Parse(parts[1])));
-        }
+        foreach (JsonElement berry in Items(Get(saveData, "strawberries"))) stats.Strawberries.Add(ReadID(berry));
 
-        Session session = new(new AreaKey(0)) { MapData = ReadMapData(map) };
-        JsonElement s = Get(map, "session");
+        Session session = new(area) { MapData = ReadMapData(map), Deaths = Int(s, "deaths") };
         session.Level = Get(s, "level").ValueKind == JsonValueKind.String ? Get(s, "level").GetString() : session.MapData.Levels[0].Name;
         if (Get(s, "furthestSeenLevel").ValueKind == JsonValueKind.String) session.FurthestSeenLevel = Get(s, "furthestSeenLevel").GetString();
         foreach (JsonElement flag in Items(Get(s, "flags"))) session.SetFlag(flag.GetString());
         foreach (JsonElement flag in Items(Get(s, "levelFlags"))) session.LevelFlags.Add(flag.GetString());
         foreach (JsonProperty p in Members(Get(s, "counters"))) session.SetCounter(p.Name, p.Value.GetInt32());
         foreach (JsonProperty p in Members(Get(s, "sliders"))) session.SetSlider(p.Name, p.Value.GetSingle());
+        foreach (JsonElement id in Items(Get(s, "doNotLoad"))) session.DoNotLoad.Add(ReadID(id));
         if (Get(s, "coreMode").ValueKind == JsonValueKind.String) session.CoreMode = Enum.Parse<Session.CoreModes>(Get(s, "coreMode").GetString());
 
         elrevikModule module = Everest.Register<elrevikModule>();
@@ -226,6 +226,9 @@ public class MapRunner {
             case "input":
                 Emit("input " + string.Join(" ", Input.Buttons.Select(b => $"{b.Name}={F(b.bufferCounter)}")));
                 break;
+            case "textures":
+                Emit("textures " + string.Join(" ", GFX.Game.Asked.Order()));
+                break;
             case "draw":
                 Emit("draw " + string.Join(" ", Draw.Counts.OrderBy(c => c.Key).Select(c => $"{c.Key}={c.Value}")));
                 break;
@@ -233,8 +236,14 @@ public class MapRunner {
                 Emit($"particles fg={F(level.ParticlesFG.Emitted.Select(c => $"{F(c.Key)}={c.Value}"))} " +
                      $"main={F(level.Particles.Emitted.Select(c => $"{F(c.Key)}={c.Value}"))}");
                 break;
+            case "talkers":
+                foreach (Entity e in level.Entities)
+                    foreach (TalkComponent t in e.Components.OfType<TalkComponent>())
+                        Emit($"talker {names.GetValueOrDefault(e.SourceId, e.GetType().Name)}#{e.SourceId.ID} enabled={t.Enabled} ui={t.UI?.Scene != null}");
+                break;
             default:
-                List<object> found = level.Entities.Where(e => names.GetValueOrDefault(e.SourceId) == what).Cast<object>()
+                // A map id, or the class name of an entity the map does not name (one spawned in play).
+                List<object> found = level.Entities.Where(e => names.TryGetValue(e.SourceId, out string n) ? n == what : e.GetType().Name == what).Cast<object>()
                     .Concat(backdrops.Where(b => b.Name == what).Select(b => b.Backdrop)).ToList();
                 if (found.Count == 0) Emit($"{what} none");
                 foreach (object o in found) Emit(Describe(what, o));
@@ -244,7 +253,7 @@ public class MapRunner {
 
     /// <summary>An entity's (or backdrop's) place and its own fields, read by reflection.</summary>
     private static string Describe(string name, object o) {
-        string head = o is Entity e ? $"{name}#{e.SourceId.ID} pos={F(e.Position)} active={e.Active} collidable={e.Collidable} visible={e.Visible}" : name;
+        string head = o is Entity e ? $"{name}#{e.SourceId.ID} pos={F(e.Position)} active={e.Active} collidable={e.Collidable} visible={e.Visible} components={F(e.Components)}" : name;
         IEnumerable<string> fields = o.GetType().GetFields(AnyInstance | BindingFlags.Static | BindingFlags.DeclaredOnly)
             .Where(f => !f.Name.Contains('<'))
             .Select(f => $"{f.Name}={F(f.GetValue(f.IsStatic ? null : o))}");
@@ -261,8 +270,13 @@ public class MapRunner {
         Entity or Component => value.GetType().Name,
         IEnumerable list => List(list.Cast<object>().ToList()),
         _ when value.GetType().IsPrimitive || value.GetType().IsEnum => System.Convert.ToString(value, CultureInfo.InvariantCulture),
-        _ => value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object) || value.GetType().IsValueType && value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(ValueType)
-            ? value.GetType().Name : value.ToString(),
+        // A struct without a ToString of its own, or one of the mod's own nested classes (a backdrop's
+        // strands and their nodes), shows its public fields.
+        _ when value.GetType().IsValueType && value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(ValueType)
+            || value.GetType().IsNested && value.GetType().Assembly == typeof(elrevikModule).Assembly
+               && value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object) =>
+            "{" + string.Join(" ", value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => $"{f.Name}={F(f.GetValue(value))}")) + "}",
+        _ => value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object) ? value.GetType().Name : value.ToString(),
     };
 
     private static string List(List<object> items) => items.Count <= 12 ? "[" + string.Join(",", items.Select(F)) + "]" : $"[{items.Count} items]";
@@ -278,6 +292,12 @@ public class MapRunner {
 
     private static IEnumerable<JsonProperty> Members(JsonElement e) =>
         e.ValueKind == JsonValueKind.Object ? e.EnumerateObject() : Enumerable.Empty<JsonProperty>();
+
+    /// <summary>An entity id written "room:id".</summary>
+    private static EntityID ReadID(JsonElement e) {
+        string[] parts = e.GetString().Split(':');
+        return new EntityID(parts[0], int.Parse(parts[1]));
+    }
 
     private static Vector2 ReadVector(JsonElement e) => new(e[0].GetSingle(), e[1].GetSingle());
 }

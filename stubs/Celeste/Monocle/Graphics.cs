@@ -1,6 +1,7 @@
 // Stand-in for the engine's drawing: nothing is drawn and no graphics device exists. Every draw
-// call counts what it was asked to draw in Draw.Counts, which the host prints. Art is missing:
-// an atlas hands back a blank placeholder texture for any path.
+// call counts what it was asked to draw in Draw.Counts, which the host prints; freeing a render
+// target is recorded as an event. Art is missing: an atlas hands back a blank placeholder texture
+// for any path, and remembers the paths it was asked for.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -48,7 +49,15 @@ public class MTexture {
 public class Atlas {
     public const int PlaceholderSize = 24;
 
-    public MTexture this[string path] => new(PlaceholderSize, PlaceholderSize);
+    /// <summary>Every path the atlas was asked for, so the host can print which art the mod named.</summary>
+    public readonly HashSet<string> Asked = new();
+
+    public MTexture this[string path] {
+        get {
+            Asked.Add(path);
+            return new(PlaceholderSize, PlaceholderSize);
+        }
+    }
 
     public List<MTexture> GetAtlasSubtextures(string path) => new() { this[path] };
 }
@@ -66,7 +75,10 @@ public class VirtualRenderTarget : IDisposable {
     public int Width, Height;
     public bool IsDisposed;
 
-    public void Dispose() => IsDisposed = true;
+    public void Dispose() {
+        IsDisposed = true;
+        Engine.Record($"render target {Name} disposed");
+    }
 }
 
 public static class VirtualContent {
