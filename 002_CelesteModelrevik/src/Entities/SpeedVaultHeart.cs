@@ -451,7 +451,7 @@ public class SpeedVaultHeart : Entity
 
     private IEnumerator ParticleTrail(SpeedVaultHeart begin, SpeedVaultHeart target, ParticleType p)
     {
-        Level level = SceneAs<Level>();
+        Level level = target.SceneAs<Level>();
 
         Vector2 start = begin.Center;
         Vector2 end = target.Center;
