@@ -12,7 +12,6 @@ public class Hook : IDisposable {
 
     public MethodBase Method { get; }
     public Delegate Target { get; }
-    public bool IsApplied => registered.Contains(this);
 
     public Hook(MethodBase from, Delegate to) {
         Method = from ?? throw new ArgumentNullException(nameof(from));

@@ -27,13 +27,12 @@ public class DashListener(Action<Vector2> onDash) : Component(false, false) {
 }
 
 public class TransitionListener() : Component(false, false) {
-    public Action OnOutBegin, OnInBegin, OnInEnd;
+    public Action OnOutBegin;
 }
 
 /// <summary>A talk area relative to its entity; its UI is an entity of its own while it is in a scene.</summary>
 public class TalkComponent(Rectangle bounds, Vector2 drawAt, Action<Player> onTalk) : Component(true, true) {
     public Rectangle Bounds = bounds;
-    public Vector2 DrawAt = drawAt;
     public Action<Player> OnTalk = onTalk;
     public bool Enabled = true;
     public TalkComponentUI UI;
@@ -60,8 +59,6 @@ public class BloomPoint(float alpha, float radius) : GraphicsComponent(false) {
 
 public class VertexLight(Color color, float alpha, int startFade, int endFade) : GraphicsComponent(false) {
     public float Alpha = alpha;
-    public Color LightColor = color;
-    public int StartRadius = startFade, EndRadius = endFade;
 
     public Tween CreatePulseTween() {
         Tween tween = new(0.5f, Ease.QuadOut) { OnUpdate = t => Alpha = 1f + 0.5f * (1f - t.Eased) };
@@ -83,10 +80,8 @@ public class StaticMover() : Component(false, false);
 /// <summary>Plays events through Audio; no sound is made.</summary>
 public class SoundSource() : Component(true, false) {
     public Vector2 Position;
-    public string EventName;
 
     public SoundSource Play(string path) {
-        EventName = path;
         Audio.Play(path, (Entity?.Position ?? Vector2.Zero) + Position);
         return this;
     }

@@ -11,14 +11,14 @@ namespace Celeste;
 
 [Tracked(true)]
 public class Trigger : Entity {
-    public bool Triggered, PlayerIsInside;
+    public bool PlayerIsInside;
 
     public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset) {
         Collider = new Hitbox(data.Width, data.Height);
         Visible = false;
     }
 
-    public virtual void OnEnter(Player player) { PlayerIsInside = true; Triggered = true; }
+    public virtual void OnEnter(Player player) { PlayerIsInside = true; }
     public virtual void OnStay(Player player) { }
     public virtual void OnLeave(Player player) { PlayerIsInside = false; }
 }

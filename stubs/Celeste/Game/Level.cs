@@ -14,7 +14,7 @@ public class Level : Scene {
 
     public Session Session;
     public Camera Camera = new();
-    public ParticleSystem ParticlesBG = new(), Particles = new(), ParticlesFG = new();
+    public ParticleSystem Particles = new(), ParticlesFG = new();
     public List<Backdrop> Backgrounds = new();
     public bool Frozen;
     private float respawnTimer;

@@ -101,9 +101,7 @@ namespace Celeste.Mod.Entities {
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class RegisterStrawberryAttribute(bool tracked, bool blocksCollection) : Attribute {
-        public bool isTracked = tracked, blocksNormalCollection = blocksCollection;
-    }
+    public class RegisterStrawberryAttribute(bool tracked, bool blocksCollection) : Attribute;
 
     /// <summary>A talking character of a map: it has a talker, which does nothing unless replaced.</summary>
     public class CustomNPC : Entity {

@@ -13,7 +13,6 @@ public class Coroutine : Component {
     private readonly Stack<IEnumerator> stack = new();
     private readonly bool removeOnComplete;
     private float waitTimer;
-    public bool Finished { get; private set; }
 
     public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) {
         stack.Push(functionCall);
@@ -36,10 +35,8 @@ public class Coroutine : Component {
                 continue;
             }
             if (now.Current is float wait) waitTimer = wait;
-            else if (now.Current is int frames) waitTimer = frames;
             return;
         }
-        Finished = true;
         Active = false;
         if (removeOnComplete) RemoveSelf();
     }
@@ -129,15 +126,13 @@ public class Alarm : Component {
 public class Tween : Component {
     private readonly float duration;
     private readonly Func<float, float> ease;
-    private readonly bool looping;
     private float time;
     public Action<Tween> OnUpdate;
     public float Eased { get; private set; }
 
-    public Tween(float duration, Func<float, float> ease = null, bool looping = false) : base(false, false) {
+    public Tween(float duration, Func<float, float> ease) : base(false, false) {
         this.duration = duration;
-        this.ease = ease ?? (t => t);
-        this.looping = looping;
+        this.ease = ease;
     }
 
     public void Start() { time = 0f; Active = true; }
@@ -145,8 +140,8 @@ public class Tween : Component {
     public override void Update() {
         time += Engine.DeltaTime;
         if (time >= duration) {
-            if (looping) time %= duration;
-            else { time = duration; Active = false; }
+            time = duration;
+            Active = false;
         }
         Eased = ease(time / duration);
         OnUpdate?.Invoke(this);

@@ -10,7 +10,6 @@ public class Scene {
     public EntityList Entities { get; }
     public Tracker Tracker { get; } = new();
     public float TimeActive, RawTimeActive;
-    public bool Paused;
     public event Action OnEndOfFrame;
 
     public Scene() { Entities = new EntityList(this); }
@@ -26,9 +25,9 @@ public class Scene {
 
     public virtual void Update() {
         RawTimeActive += Engine.RawDeltaTime;
-        if (!Paused) TimeActive += Engine.DeltaTime;
+        TimeActive += Engine.DeltaTime;
         Entities.UpdateLists();
-        if (!Paused) Entities.Update();
+        Entities.Update();
         Entities.UpdateLists();
         Action endOfFrame = OnEndOfFrame;
         OnEndOfFrame = null;
