@@ -61,7 +61,7 @@ public class MapRunner {
         foreach (VirtualButton button in Input.Buttons) button.bufferCounter = 0f;
 
         JsonElement s = Get(map, "session");
-        AreaKey area = new(Int(s, "area"), Get(s, "mode").ValueKind == JsonValueKind.String ? Enum.Parse<AreaMode>(Get(s, "mode").GetString()) : AreaMode.Normal);
+        AreaKey area = new(Int(s, "area"), Str(s, "mode") is { } mode ? Enum.Parse<AreaMode>(mode) : AreaMode.Normal);
         JsonElement saveData = Get(map, "saveData");
         SaveData.Instance = new SaveData { CheatMode = Get(saveData, "cheatMode").ValueKind == JsonValueKind.True };
         AreaModeStats stats = SaveData.Instance.Area(area.ID).Modes[(int) area.Mode];
@@ -69,14 +69,14 @@ public class MapRunner {
         foreach (JsonElement berry in Items(Get(saveData, "strawberries"))) stats.Strawberries.Add(ReadID(berry));
 
         Session session = new(area) { MapData = ReadMapData(map), Deaths = Int(s, "deaths") };
-        session.Level = Get(s, "level").ValueKind == JsonValueKind.String ? Get(s, "level").GetString() : session.MapData.Levels[0].Name;
-        if (Get(s, "furthestSeenLevel").ValueKind == JsonValueKind.String) session.FurthestSeenLevel = Get(s, "furthestSeenLevel").GetString();
+        session.Level = Str(s, "level") ?? session.MapData.Levels[0].Name;
+        session.FurthestSeenLevel = Str(s, "furthestSeenLevel");
         foreach (JsonElement flag in Items(Get(s, "flags"))) session.SetFlag(flag.GetString());
         foreach (JsonElement flag in Items(Get(s, "levelFlags"))) session.LevelFlags.Add(flag.GetString());
         foreach (JsonProperty p in Members(Get(s, "counters"))) session.SetCounter(p.Name, p.Value.GetInt32());
         foreach (JsonProperty p in Members(Get(s, "sliders"))) session.SetSlider(p.Name, p.Value.GetSingle());
         foreach (JsonElement id in Items(Get(s, "doNotLoad"))) session.DoNotLoad.Add(ReadID(id));
-        if (Get(s, "coreMode").ValueKind == JsonValueKind.String) session.CoreMode = Enum.Parse<Session.CoreModes>(Get(s, "coreMode").GetString());
+        if (Str(s, "coreMode") is { } coreMode) session.CoreMode = Enum.Parse<Session.CoreModes>(coreMode);
 
         elrevikModule module = Everest.Register<elrevikModule>();
         foreach (JsonProperty p in Members(Get(map, "settings"))) SetSetting(p.Name, p.Value);
@@ -283,6 +283,9 @@ public class MapRunner {
 
     private static JsonElement Get(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) ? v : default;
+
+    private static string Str(JsonElement e, string name) =>
+        Get(e, name).ValueKind == JsonValueKind.String ? Get(e, name).GetString() : null;
 
     private static int Int(JsonElement e, string name, int fallback = 0) =>
         Get(e, name).ValueKind == JsonValueKind.Number ? (int) Get(e, name).GetDouble() : fallback;
