@@ -94,4 +94,8 @@ public class DashTests {
         Assert.Contains("speed=(240,-120) dashes=0", result);
         Assert.Contains("flags=[broke,t] levelFlags=[a-00] counters=[breaks=2]", result);
     }
+
+    [Fact]
+    public void ABlankOverrideFormulaFallsBackToTheControllers() =>
+        Assert.Contains("speed=(-480,-200)", Rebound(Controller, "ElreVik/RROverrideDashBlock", "\"XSpeedNCalcExpression\": \"\", \"YSpeedNCalcExpression\": \"-200\""));
 }

@@ -50,6 +50,11 @@ public class RefillTests {
     }
 
     [Fact]
+    public void ExtendBufferHoldsThroughTheFreezeWhateverOtherRefillsTheRoomHolds() =>
+        Assert.Contains("Jump=0.063", Maps.Play(E("BufferRefill", 1, 60, "\"FreezeFrames\": 12") + "," + E("BufferRefill", 2, 250, "", 40),
+            extra: "\"player\": { \"speed\": [120, 0] }, " + Script((15, PressJump), (29, Print("input")))).Last("input"));
+
+    [Fact]
     public void BufferRetainingFreezeFramesKeepsPressesThroughAnyFreezeWhileEnabled() {
         string Input(string attrs, string session = "") => Maps.Play(
             E("BufferRetainingFreezeFrames", 1, 0, attrs) + "," + E("BufferRetainingFreezeFrames", 2, 0, "") + "," +
@@ -81,6 +86,23 @@ public class RefillTests {
             extra: "\"player\": { \"speed\": [120, 0] }, " + Script((20, Print("player", "ElreVik/LiftboostRefillWall"))));
         Assert.Contains("liftSpeed=(150,-20)", lines.Last("player"));
         Assert.Contains(state, lines.Last("ElreVik/LiftboostRefillWall"));
+    }
+
+    [Fact]
+    public void AOneUseWallThatIsGoneLeavesTheRedirectToTheOtherWalls() {
+        var lines = Maps.Play(E("LiftboostRefillWall", 1, 50, "\"RespawnTime\": -1, \"LiftboostTimer\": 0.1", 80, ", \"width\": 8, \"height\": 40") + "," +
+            E("LiftboostRefillWall", 2, 150, "\"XSpeed\": 130, \"YSpeed\": -60, \"LiftboostTimer\": 0.5", 80, ", \"width\": 8, \"height\": 40"),
+            extra: "\"player\": { \"speed\": [120, 0] }, " + Script((69, "\"do\": \"player\", \"set\": { \"speed\": [0, 0], \"moveX\": -1 }"), (71, Print("player"))), frames: 71);
+        Assert.Contains("liftSpeed=(130,-60) liftBoost=(-130,-60)", lines.Last("player"));
+    }
+
+    [Fact]
+    public void ADeathInsideTheRedirectWindowDoesNotLeaveItOpen() {
+        var lines = Maps.Play(E("LiftboostRefill", 1, 60, "\"LiftboostTimer\": 0.5") + "," +
+            E("LiftboostRefill", 2, 150, "\"RedirectX\": false, \"XSpeed\": 90, \"YSpeed\": -30, \"LiftboostTimer\": 0.5", 40),
+            "{ \"name\": \"ElreVik/KillPlayerTrigger\", \"id\": 3, \"x\": 70, \"y\": 80, \"width\": 16, \"height\": 40 }",
+            "\"player\": { \"speed\": [120, 0] }, " + Script((100, "\"do\": \"player\", \"set\": { \"x\": 170, \"y\": 48, \"speed\": [-60, 0] }"), (112, Print("player"))), 112);
+        Assert.Contains("liftSpeed=(90,-30) liftBoost=(90,-30)", lines.Last("player"));
     }
 
     [Fact]

@@ -67,6 +67,15 @@ public class SessionValuesTests {
     }
 
     [Fact]
+    public void LevelFlagConverterWithNothingToReadTakesItselfOut() {
+        var lines = Maps.Play(triggers: Trigger("LevelFlagConverter", 1, 40, "\"levelFlags\": \"\", \"resultCounter\": \"a\"") + "," +
+            Trigger("LevelFlagConverter", 2, 40, "\"levelFlags\": \" \", \"resultCounter\": \"b\", \"runOnRoomLoad\": false"),
+            extra: $"{Walk}, \"script\": [ {{ \"frame\": 60, \"do\": \"print\", \"what\": [\"session\", \"ElreVik/LevelFlagConverter\"] }} ]");
+        Assert.Contains("counters=[]", lines.Last("session"));
+        Assert.Contains("ElreVik/LevelFlagConverter none", lines);
+    }
+
+    [Fact]
     public void EnsureCoreModeSwitchesOnlyFromTheStartingMode() {
         string trigger = Trigger("EnsureCoreMode", 1, 40, "\"StartingMode\": \"Hot\", \"ResultingMode\": \"Cold\"");
         Assert.Contains("coreMode=Cold", Session(trigger, "\"session\": { \"coreMode\": \"Hot\" }"));

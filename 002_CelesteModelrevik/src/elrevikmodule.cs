@@ -42,7 +42,6 @@ public class elrevikModule : EverestModule {
         On.Celeste.Player.GetCurrentTrailColor -= Entities.DashTrailController.GetCurrentTrailColorHook;
         On.Monocle.VirtualButton.Update -= Entities.BufferRefill.VBUpdateHook;
         liftBoostHook?.Dispose();
-        liftBoostHook = null;
     }
 
     internal delegate Vector2 OrigLiftBoost(Player self);

@@ -156,9 +156,6 @@ public class BufferRefill : Entity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Update()
     {
-        // Any refill's update clears the flag, so an extension lasts only until some refill
-        // updates again.
-        if (doextend) doextend = false;
         base.Update();
         if (respawnTimer > 0f)
         {
@@ -244,6 +241,8 @@ public class BufferRefill : Entity
         // FreezeFrames counts 60 fps frames: 3 gives a 0.05 s freeze.
         Celeste.Freeze((float)FreezeFrames / 60);
         yield return null;
+        // The freeze is over, so the extension ends here, whatever other refills updated meanwhile.
+        doextend = false;
         level.Shake(0.3f);
         sprite.Visible = (flash.Visible = false);
         if (!oneUse)

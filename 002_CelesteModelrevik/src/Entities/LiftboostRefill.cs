@@ -116,6 +116,8 @@ namespace Celeste.Mod.elrevik.Entities
             base.Awake(scene);
             // Marks the wall type as present even when only this pickup is placed.
             LiftboostRefillWall.Exists = true;
+            // A redirect window left open by a player who died is closed when the room is rebuilt.
+            elrevikModule.lbt = 0;
             // The LiftBoost getter hook is installed once and shared; the first entity to wake
             // creates it.
             if (elrevikModule.liftBoostHook is null) {

@@ -127,6 +127,7 @@ namespace Celeste.Mod.elrevik.Entities
         {
             base.Awake(scene);
             Exists = true;
+            elrevikModule.lbt = 0;
             if (elrevikModule.liftBoostHook is null) { 
                 MethodInfo liftboost = typeof(Player).GetProperty("LiftBoost", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetGetMethod(true); elrevikModule.liftBoostHook = new Hook(
                     liftboost,
@@ -137,7 +138,6 @@ namespace Celeste.Mod.elrevik.Entities
         public override void Removed(Scene scene)
         {
             base.Removed(scene);
-            Exists = false;
         }
 
         public override void SceneEnd(Scene scene)

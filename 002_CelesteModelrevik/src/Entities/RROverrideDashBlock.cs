@@ -120,9 +120,10 @@ public class RROverrideDashBlock : DashBlock
         if (scene.Entities.FindFirst<RelativeReboundController>() == null)
             scene.Add(new RelativeReboundController());
 
-        // Formulas are compiled up front so the first rebound doesn't pay for parsing.
-        RelativeReboundController.CreateExpression(ReboundExpressionX);
-        RelativeReboundController.CreateExpression(ReboundExpressionY);
+        // Formulas are compiled up front so the first rebound doesn't pay for parsing. A blank one
+        // falls back to the controller's at the rebound, so there is nothing to compile.
+        if (!String.IsNullOrWhiteSpace(ReboundExpressionX)) RelativeReboundController.CreateExpression(ReboundExpressionX);
+        if (!String.IsNullOrWhiteSpace(ReboundExpressionY)) RelativeReboundController.CreateExpression(ReboundExpressionY);
 
         base.Awake(scene);
         // This shares the controller's hasRH flag so the static hook is never added twice.

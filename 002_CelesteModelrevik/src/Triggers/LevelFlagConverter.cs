@@ -1,8 +1,8 @@
 /*
  * Counts how many of a listed set of room level flags are set in the session, which marks rooms
  * already visited, and writes that count to a counter, to a pass flag, or to both. It can also
- * copy each level flag onto a session flag of the same name. The constructor reads the settings
- * and removes the trigger when there is nothing to read or write. Execute does the work, either
+ * copy each level flag onto a session flag of the same name. The constructor reads the settings,
+ * and Awake removes the trigger when there is nothing to read or write. Execute does the work, either
  * once from Awake when the room loads or each time the player enters.
  */
 using System;
@@ -32,6 +32,9 @@ public class LevelFlagConverter : Trigger
 
     private string _levelFlags;
     private List<string> levelFlags;
+
+    // Set by the constructor, where the trigger is in no scene yet; Awake takes it out.
+    private bool removeOnAwake;
     
     public LevelFlagConverter(EntityData data, Vector2 offset, EntityID id)
         : base(data, offset)
@@ -48,7 +51,7 @@ public class LevelFlagConverter : Trigger
         // the trigger takes itself out.
         if (!useFlag && !useCounter && !convertAllToFlags)
         {
-            RemoveSelf();
+            removeOnAwake = true;
             //We're gonna get errors anyway and this is pointless.
         }
 
@@ -64,7 +67,7 @@ public class LevelFlagConverter : Trigger
         }
         else
         {
-            RemoveSelf();
+            removeOnAwake = true;
         }
 
         // A negative or missing room count means every listed room is required: with three names,
@@ -118,6 +121,11 @@ public class LevelFlagConverter : Trigger
     public override void Awake(Scene scene)
     {
         base.Awake(scene);
+        if (removeOnAwake)
+        {
+            RemoveSelf();
+            return;
+        }
         // After running on load the trigger is removed, so OnEnter never runs for it.
         if (runOnRoomLoad)
         {
