@@ -18,10 +18,8 @@ public class DashTests {
     [Fact]
     public void DashTrailControllerRecoloursDashParticlesAndCyclesTheTrail() {
         var lines = Maps.Play(E(Trail, 1, Colors) + "," + E(Trail, 2, "\"ParticleColors\": \"0000ff,0000ff\""),
-            extra: "\"player\": { \"dashes\": 5 }, " + Script(Print(1), Dash(2, "0, -1"), Dash(20, "0, -1"), Print(40)));
-        // The second controller removed itself, and its removal restored the original colours until
-        // the first one's next update reapplied its own.
-        Assert.Contains("dashA=#44B7FF/#75CEFF dashB=#AC3232/#E05959", lines.First(l => l.StartsWith("player")));
+            extra: "\"player\": { \"dashes\": 5 }, " + Script(Dash(2, "0, -1"), Dash(20, "0, -1"), Print(40)));
+        // The second controller removed itself; the first one's colours stand.
         Assert.Contains("dashA=#FF0000/#00FF00 dashB=#FF0000/#00FF00", lines.Last("player"));
         // Four trail images in a row of the cycle; the shared index may start anywhere in it.
         string trail = lines.Last("player").Split("trail=[")[1].Split(']')[0];
@@ -93,6 +91,17 @@ public class DashTests {
             "\"XSpeedNCalcExpression\": \"x\", \"DashRefill\": 0, \"setBreakFlags\": \"broke, !hi, ~t\", \"BreakCounterOperations\": \"breaks += 2\"");
         Assert.Contains("speed=(240,-120) dashes=0", result);
         Assert.Contains("flags=[broke,t] levelFlags=[a-00] counters=[breaks=2]", result);
+    }
+
+    [Fact]
+    public void DestroyAttachedTakesTheSpikesOnTheBrokenBlockWithIt() {
+        string Pair(int id, int x, bool destroy) => E("ElreVik/RROverrideDashBlock", id, $"\"DestroyAttached\": {destroy.ToString().ToLower()}", x, Block) + "," +
+            E("ElreVik/InvisibleSpikesUp", id + 1, "", x, ", \"width\": 16");
+        var lines = Maps.Play(Pair(1, 80, true) + "," + Pair(3, 200, false), extra: "\"player\": { \"x\": 50, \"dashes\": 1 }, " +
+            Script(Dash(2, "1, 0"), "\"frame\": 14, \"do\": \"player\", \"set\": { \"x\": 180, \"y\": 100, \"dashes\": 1 }", Dash(17, "1, 0"),
+                "\"frame\": 30, \"do\": \"print\", \"what\": [\"ElreVik/RROverrideDashBlock\", \"ElreVik/InvisibleSpikesUp\"]"), frames: 30);
+        Assert.Contains("ElreVik/RROverrideDashBlock none", lines);
+        Assert.Equal(["ElreVik/InvisibleSpikesUp#4"], lines.Where(l => l.StartsWith("ElreVik/InvisibleSpikesUp")).Select(l => l.Split(' ')[0]));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Linq;
 using Elrevik.Editor;
 using Xunit;
 
@@ -6,20 +5,17 @@ namespace Elrevik.Tests;
 
 public class EditorFieldsTests {
 	[Fact]
-	public void LiftboostRefillWallListsFieldsInOrderWithLiteralTypes() {
-		var fields = EditorHost.Describe("ElreVik/LiftboostRefillWall").Select(l => l.Split('\t')).ToList();
-		Assert.Equal(new[] { "width", "height", "_separator_refill", "RespawnTime", "FreezeFrames", "DashRefill",
-			"StaminaRefill", "_separator_liftboost", "XSpeed", "YSpeed", "LiftboostTimer", "RedirectX",
-			"_separator_visuals", "FillColor", "OutlineColor", "ArrowColor", "_separator_entity", "FieldMode" },
-			fields.Select(f => f[0]));
-		string TypeOf(string name) => fields.Single(f => f[0] == name)[1];
-		Assert.Equal("float", TypeOf("width"));
-		Assert.Equal("int", TypeOf("FreezeFrames"));
-		Assert.Equal("double", TypeOf("XSpeed"));
-		Assert.Equal("bool", TypeOf("RedirectX"));
-		Assert.Equal("string", TypeOf("FillColor"));
-		Assert.Equal(4, fields.Count(f => f[1] == "separator" && f[0].StartsWith("_separator_")));
-	}
+	public void LiftboostRefillWallListsFieldsInOrderWithLiteralTypesAndDefaults() =>
+		Assert.Equal(new[] {
+			"width\tfloat\t16", "height\tfloat\t16",
+			"_separator_refill\tseparator\tentities.ElreVik/LiftboostRefillWall.attributes.separator.refill",
+			"RespawnTime\tfloat\t2", "FreezeFrames\tint\t3", "DashRefill\tint\t0", "StaminaRefill\tint\t110",
+			"_separator_liftboost\tseparator\tentities.ElreVik/LiftboostRefillWall.attributes.separator.liftboost",
+			"XSpeed\tdouble\t247", "YSpeed\tdouble\t-69", "LiftboostTimer\tdouble\t0.2", "RedirectX\tbool\ttrue",
+			"_separator_visuals\tseparator\tentities.ElreVik/LiftboostRefillWall.attributes.separator.visuals",
+			"FillColor\tstring\t0510D1", "OutlineColor\tstring\t#5F8DF7", "ArrowColor\tstring\tFFFFFF",
+			"_separator_entity\tseparator\tentities.ElreVik/LiftboostRefillWall.attributes.separator.entity",
+			"FieldMode\tbool\tfalse" }, EditorHost.Describe("ElreVik/LiftboostRefillWall"));
 
 	[Fact]
 	public void UnknownIdSaysNoSuchEntity() =>

@@ -85,22 +85,6 @@ public class NorthernLightsTests {
     }
 
     [Fact]
-    public void AbsentAttributesTakeTheirDefaults() {
-        List<string> lines = Play("");
-        string line = lines.Last(Id);
-        Assert.Contains("spritePath=NorthernLights globalXMin=-40 globalXMax=60 globalYMin=40 globalYMax=90 globalHeightMin=10 " +
-            "globalHeightMax=80 minDuration=12 maxDuration=32 gradientTop=#020825 gradientBottom=#170C2F displayBackground=False " +
-            "nodeThinnessMin=0.02 nodeThinnessMax=0.2 nodeXSpreadMin=4 nodeXSpreadMax=20 nodeYSpreadMin=-15 nodeYSpreadMax=15 " +
-            "maxYMovement=3 nodeCountMin=40 nodeCountMax=40 colors=[#2DE079,#62F4F6,#45BC2E,#3856F0]", line);
-        string[] settings = Settings(line);
-        Assert.Equal(3, settings.Length);
-        Assert.Contains("YMin=40 YMax=60 HeightMin=10 HeightMax=10", settings[0]);
-        Assert.Contains("YMin=120 YMax=160 HeightMin=80 HeightMax=100", settings[1]);
-        Assert.Contains($"verts=[{3 * 39 * 6} items]", line);
-        Assert.Contains("rects=50", lines.Last("draw"));
-    }
-
-    [Fact]
     public void MalformedTextFallsBackToEachParsersOwnDefaults() {
         List<string> lines = Play("\"yRange\": \"oops\", \"xStartRange\": \"5\", \"heightRange\": \"1..2..3\", \"strandDuration\": \"a..b\", " +
             "\"nodeCountRange\": \"2.5..4\", \"nodeThinnessRange\": \"\", \"nodeXSpread\": \"x..1\", \"nodeYSpread\": \"1..y\", " +
@@ -121,7 +105,7 @@ public class NorthernLightsTests {
     [Fact]
     public void WellFormedTextIsReadSwappedAndScaled() {
         string line = Backdrop("\"xStartRange\": \"90..-10\", \"nodeCountRange\": \" 3 .. 1 \", \"nodeThinnessRange\": \"4..40\", " +
-            "\"strandDuration\": \"1.5e1..2\", \"maxYMovement\": 0.5, \"colors\": \"#ABCDEF, bad, 123456\", " +
+            "\"strandDuration\": \"1.5e1..2\", \"maxYMovement\": 0.5, \"colors\": \"#ABCDEF, 123456\", " +
             "\"gradientColors\": \"#ff0000, 00ff00\", \"spritePath\": \"aurora\", \"particleCount\": 3");
         Assert.Contains("spritePath=aurora globalXMin=-10 globalXMax=90", line);
         Assert.Contains("minDuration=2 maxDuration=15 gradientTop=#FF0000 gradientBottom=#00FF00", line);

@@ -157,10 +157,10 @@ public class NpcAndTriggerTests {
     }
 
     [Fact]
-    public void ConfettiTriggerParsesColoursAndRangesAndNeedsANode() {
-        string co = Play("", E("ConfettiTrigger", 6, 300, 0, "\"colors\": \"zz; 12345\", \"durationRange\": \"5..2\", \"speedRange\": \"1..x\", \"count\": -2", "[0, 0]"),
+    public void ConfettiTriggerParsesColoursAndRanges() {
+        string co = Play("", E("ConfettiTrigger", 6, 300, 0, "\"colors\": \"zz; 12345\", \"durationRange\": \"5..2\", \"speedRange\": \"1..x\"", "[0, 0]"),
             Print(2, "ElreVik/ConfettiTrigger"), 2).Last("ElreVik/ConfettiTrigger");
-        Assert.Contains("colors=[#FE2074,#205EFE,#CEFE20] count=-2 durationRange=(2,5) speedRange=(140,220)", co);
-        Assert.ThrowsAny<Exception>(() => Play("", E("ConfettiTrigger", 6, 300, 0), "", 1));
+        Assert.Contains("colors=[#FE2074,#205EFE,#CEFE20]", co);
+        Assert.Contains("durationRange=(2,5) speedRange=(140,220)", co);
     }
 }

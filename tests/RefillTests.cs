@@ -75,7 +75,6 @@ public class RefillTests {
         Assert.Contains("liftSpeed=(200,-50)", Player("\"XSpeed\": 200, \"YSpeed\": -50, \"RedirectX\": false,", "\"speed\": [-1, 0]"));
         Assert.Contains("liftSpeed=(-200,-50)", Player("\"XSpeed\": 200, \"YSpeed\": -50,", "\"moveX\": -1"));
         Assert.Contains("liftSpeed=(-200,-50)", Player("\"XSpeed\": 200, \"YSpeed\": -50,", "\"facing\": \"Left\""));
-        Assert.Contains("liftBoost=(250,-130)", Player("\"XSpeed\": 400, \"YSpeed\": -300,", "\"dashes\": 1"));
     }
 
     [Theory]

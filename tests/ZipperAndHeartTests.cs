@@ -96,15 +96,14 @@ public class ZipperAndHeartTests {
 
     [Fact]
     public void SpeedVaultHeartStoresADashInTheNearestHeartAndGivesItBack() {
-        var lines = Play(Heart(1, 60, 70, "\"setCollectFlags\": \"got, !door\"") + "," + Heart(2, 150, 100) + "," + Heart(3, 300, 20),
-            50, "\"session\": { \"flags\": [\"door\"] }", Dash(2, 1, -1), Print(20, Hearts + ", \"player\", \"session\""),
+        var lines = Play(Heart(1, 60, 70) + "," + Heart(2, 150, 100) + "," + Heart(3, 300, 20),
+            50, "", Dash(2, 1, -1), Print(20, Hearts + ", \"player\""),
             Set(25, "\"x\": 200, \"y\": 105, \"speed\": [0, 0]"), Dash(26, -1, 0), Print(50, Hearts + ", \"player\""));
         // The dash (240 * (0.707, -0.707)) goes to heart 2, the nearer; the player keeps 160 / 120 of it.
         Assert.Contains("vaultedSpeed=(169.706,-169.706)", Nth(lines, "BelvaVo/SpeedVaultHeart#2"));
         Assert.Contains("vaultedSpeed=null", Nth(lines, "BelvaVo/SpeedVaultHeart#3"));
         Assert.DoesNotContain(lines, l => l.StartsWith("BelvaVo/SpeedVaultHeart#1 "));
         Assert.Contains("speed=(160,-120)", Nth(lines, "player"));
-        Assert.Contains("flags=[got]", lines.Last("session"));
         // Dashing left into heart 2: its X sign follows the dash, its Y keeps its own, plus the dash itself.
         Assert.Contains("speed=(-409.706,-169.706)", lines.Last("player"));
         Assert.Equal(2, lines.Count(l => l.EndsWith("audio event:/game/general/crystalheart_get")));

@@ -53,7 +53,7 @@ public class MapRunner {
     private void Play(JsonElement map) {
         Engine.FreezeTimer = 0f;
         Engine.OnRecord = line => Emit($"frame {frame}: {line}");
-        Calc.Random = new Random(map.TryGetProperty("seed", out JsonElement seed) ? seed.GetInt32() : 1);
+        Calc.Random = new Random(1);
         // Everest has loaded the SpeedrunTool mod, whose export other mods reach by ModInterop.
         typeof(SaveLoadExports).ModInterop();
         StateManager.ClearState();

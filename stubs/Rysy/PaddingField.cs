@@ -3,10 +3,8 @@ namespace Rysy.Gui.FieldTypes;
 
 public sealed class PaddingField {
 	public string Text { get; }
-	public bool Flag { get; }
 
 	public PaddingField(string name, bool flag) {
 		Text = name;
-		Flag = flag;
 	}
 }

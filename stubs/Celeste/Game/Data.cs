@@ -108,7 +108,7 @@ namespace Celeste {
         public MapData MapData;
         public string Level, FurthestSeenLevel;
         public CoreModes CoreMode;
-        public int Deaths, DeathsInCurrentLevel;
+        public int Deaths;
         public HashSet<string> Flags = new(), LevelFlags = new();
         public Dictionary<string, int> Counters = new();
         public Dictionary<string, float> Sliders = new();

@@ -11,16 +11,14 @@ namespace Celeste;
 
 [Tracked(true)]
 public class Trigger : Entity {
-    public bool PlayerIsInside;
-
     public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset) {
         Collider = new Hitbox(data.Width, data.Height);
         Visible = false;
     }
 
-    public virtual void OnEnter(Player player) { PlayerIsInside = true; }
+    public virtual void OnEnter(Player player) { }
     public virtual void OnStay(Player player) { }
-    public virtual void OnLeave(Player player) { PlayerIsInside = false; }
+    public virtual void OnLeave(Player player) { }
 }
 
 /// <summary>A block the player cannot pass. Moving it carries a player standing on top.</summary>
@@ -29,7 +27,6 @@ public class Solid : Entity {
     public DashCollision OnDashCollide;
     public int SurfaceSoundIndex;
     public List<StaticMover> staticMovers = new();
-    private float shakeTimer;
 
     public Solid(Vector2 position, float width, float height, bool safe) : base(position) {
         Collider = new Hitbox(width, height);
@@ -64,16 +61,11 @@ public class Solid : Entity {
         if (rider != null) rider.Position += delta;
     }
 
-    public void StartShaking(float time = 0f) => shakeTimer = time;
+    public void StartShaking(float time = 0f) { }
 
     public void DestroyStaticMovers() {
         foreach (StaticMover mover in staticMovers) mover.Entity?.RemoveSelf();
         staticMovers.Clear();
-    }
-
-    public override void Update() {
-        base.Update();
-        if (shakeTimer > 0f) shakeTimer -= Engine.DeltaTime;
     }
 }
 
@@ -168,7 +160,7 @@ public static class ParticleTypes {
     public static ParticleType Sparks = new() { Color = Calc.HexToColor("FFF7A0") };
 }
 
-/// <summary>Kills a player who moves into them against the way they point.</summary>
+/// <summary>Kills a player who moves into them against the way they point; attached to the solid they touch.</summary>
 [Tracked]
 public class Spikes : Entity {
     public enum Directions { Up, Down, Left, Right }
@@ -188,6 +180,7 @@ public class Spikes : Entity {
             _ => new Hitbox(3f, size),
         };
         Add(new PlayerCollider(OnCollide));
+        Add(new StaticMover());
     }
 
     public Spikes(EntityData data, Vector2 offset, Directions dir)

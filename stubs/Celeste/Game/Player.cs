@@ -135,10 +135,7 @@ public class Player : Entity {
         Collidable = false;
         Level level = SceneAs<Level>();
         Engine.Record("death");
-        if (registerDeathInStats) {
-            level.Session.Deaths++;
-            level.Session.DeathsInCurrentLevel++;
-        }
+        if (registerDeathInStats) level.Session.Deaths++;
         RemoveSelf();
         level.QueueRespawn();
     }

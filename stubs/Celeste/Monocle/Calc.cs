@@ -72,7 +72,6 @@ public static class Ease {
         return n * (t -= 2.625f / d) * t + 0.984375f;
     }
 
-    public static readonly Func<float, float> Linear = t => t;
     public static readonly Func<float, float> SineIn = t => 1f - MathF.Cos(t * MathF.PI / 2f);
     public static readonly Func<float, float> SineOut = Out(SineIn), SineInOut = InOut(SineIn);
     public static readonly Func<float, float> QuadIn = t => t * t;

@@ -50,8 +50,6 @@ public class Entity {
         component.Added(this);
     }
 
-    public void Add(params Component[] list) { foreach (Component c in list) Add(c); }
-
     public void Remove(Component component) {
         if (component == null || !components.Remove(component)) return;
         component.Removed(this);
@@ -113,8 +111,6 @@ public class Component {
 
     public Component(bool active, bool visible) { Active = active; Visible = visible; }
 
-    public Scene Scene => Entity?.Scene;
-
     public virtual void Added(Entity entity) {
         Entity = entity;
         if (entity.Scene != null) EntityAdded(entity.Scene);
@@ -136,7 +132,6 @@ public class Component {
 }
 
 public class ComponentList(List<Component> list) : IEnumerable<Component> {
-    public int Count => list.Count;
     public Component[] ToArray() => list.ToArray();
     public IEnumerator<Component> GetEnumerator() => list.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
@@ -153,7 +148,6 @@ public class EntityList : IEnumerable<Entity> {
 
     internal EntityList(Scene scene) { this.scene = scene; }
 
-    public int Count => entities.Count;
     public IEnumerator<Entity> GetEnumerator() => entities.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => entities.GetEnumerator();
     public Entity[] ToArray() => entities.ToArray();

@@ -73,10 +73,7 @@ public static class GFX {
 public class VirtualRenderTarget : IDisposable {
     public string Name;
     public int Width, Height;
-    public bool IsDisposed;
-
     public void Dispose() {
-        IsDisposed = true;
         Engine.Record($"render target {Name} disposed");
     }
 }
@@ -96,9 +93,7 @@ public class EngineGraphics {
 public class EngineGraphicsDevice {
     public readonly Texture[] Textures = new Texture[16];
     public readonly SamplerState[] SamplerStates = new SamplerState[16];
-    public VirtualRenderTarget RenderTarget;
-
-    public void SetRenderTarget(VirtualRenderTarget target) => RenderTarget = target;
+    public void SetRenderTarget(VirtualRenderTarget target) { }
     public void Clear(Color color) => Draw.Count("clears");
 }
 
@@ -120,7 +115,6 @@ public class GraphicsComponent : Component {
 
     public GraphicsComponent(bool active) : base(active, true) { }
 
-    public float X { get => Position.X; set => Position.X = value; }
     public float Y { get => Position.Y; set => Position.Y = value; }
 }
 

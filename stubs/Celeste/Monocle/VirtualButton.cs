@@ -15,8 +15,6 @@ public class VirtualButton {
         BufferTime = bufferTime;
     }
 
-    public bool Pressed => bufferCounter > 0f;
-
     /// <summary>Presses the button for one frame, as a player would.</summary>
     public void Press() => pressedThisFrame = true;
 
