@@ -135,10 +135,6 @@ namespace Celeste.Mod.elrevik.Entities
                 );
             }
         }
-        public override void Removed(Scene scene)
-        {
-            base.Removed(scene);
-        }
 
         public override void SceneEnd(Scene scene)
         {

@@ -73,6 +73,7 @@ public static class GFX {
 public class VirtualRenderTarget : IDisposable {
     public string Name;
     public int Width, Height;
+
     public void Dispose() {
         Engine.Record($"render target {Name} disposed");
     }
@@ -93,6 +94,7 @@ public class EngineGraphics {
 public class EngineGraphicsDevice {
     public readonly Texture[] Textures = new Texture[16];
     public readonly SamplerState[] SamplerStates = new SamplerState[16];
+
     public void SetRenderTarget(VirtualRenderTarget target) { }
     public void Clear(Color color) => Draw.Count("clears");
 }
