@@ -44,6 +44,8 @@ public class NorthernLightsTests {
         // A gradient replaces the clear and adds its two triangles.
         Assert.Equal($"draw batches=1 blurs=1 rects=7 renderTargetsCreated=1 targetDraws=1 vertices={strandVertices + 6}",
             Play(attrs + ", \"displayBackground\": true").Last("draw"));
+        // A strand whose node count range allows no node draws nothing.
+        Assert.EndsWith($"vertices={(10 - 1) * 6}", Play("\"strands\": \"default; nodeCount=0..0\", \"nodeCountRange\": \"10..10\"").Last("draw"));
     }
 
     [Fact]

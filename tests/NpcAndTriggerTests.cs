@@ -129,7 +129,7 @@ public class NpcAndTriggerTests {
     [Fact]
     public void ConfettiTriggerSpawnsRisingFallingFadingConfettiAtItsNode() {
         List<string> lines = Play("", E("ConfettiTrigger", 6, 100, 80, "\"count\": 3, \"colors\": \"ff0000, nope, #00ff00\", \"durationRange\": \"1..1\", \"fadeStart\": 0.5, \"permanent\": true", "[100, 40]"),
-            $"{Print(45, "CustomConfettiRenderer")}, {Print(85, "CustomConfettiRenderer", "session", "ElreVik/ConfettiTrigger")}", 85, speed: 120);
+            $"{Print(45, "CustomConfettiRenderer")}, {Print(85, "CustomConfettiRenderer", "session", "ElreVik/ConfettiTrigger")}, {Print(110, "CustomConfettiRenderer")}", 110, speed: 120);
         Assert.Single(lines, l => l.EndsWith("audio event:/game/07_summit/checkpoint_confetti"));
         var rising = Particles(lines.First(l => l.StartsWith("CustomConfettiRenderer"))).ToList();
         var falling = Particles(lines.Last("CustomConfettiRenderer")).ToList();
@@ -138,6 +138,8 @@ public class NpcAndTriggerTests {
         Assert.All(falling, p => Assert.True(p.SpeedY == 20 && p.Alpha is > 0 and < 1));
         Assert.Contains("doNotLoad=[a-00:6]", lines.Last("session"));
         Assert.Contains("ElreVik/ConfettiTrigger none", lines);
+        // Once all its particles have faded, the renderer is gone.
+        Assert.Equal("CustomConfettiRenderer none", lines.Last("CustomConfettiRenderer"));
     }
 
     [Fact]

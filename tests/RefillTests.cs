@@ -67,6 +67,15 @@ public class RefillTests {
     }
 
     [Fact]
+    public void ARespawnTimeOfZeroBringsEachRefillBackAtOnce() {
+        var lines = Maps.Play(E("LiftboostRefill", 1, 60, "\"RespawnTime\": 0") + "," + E("BufferRefill", 2, 120, "\"RespawnTime\": 0") + "," +
+            E("LiftboostRefillWall", 3, 180, "\"RespawnTime\": 0", 60, ", \"width\": 8, \"height\": 80"),
+            extra: "\"player\": { \"speed\": [300, 0] }, " + Script((90, Print("ElreVik/LiftboostRefill", "ElreVik/BufferRefill", "ElreVik/LiftboostRefillWall"))), frames: 90);
+        Assert.All(new[] { "ElreVik/LiftboostRefill#1", "ElreVik/BufferRefill#2", "ElreVik/LiftboostRefillWall#3" },
+            id => Assert.Contains("collidable=True", lines.Last(id)));
+    }
+
+    [Fact]
     public void LiftboostRefillSetsTheLiftSpeedRedirectedAgainstTheMotion() {
         string Player(string refill, string player) => Maps.Play(E("LiftboostRefill", 1, 60, refill + "\"LiftboostTimer\": 0.5, \"DashRefill\": 1"),
             extra: $"\"player\": {{ \"x\": 60, {player} }}, " + Script((8, Print("player")))).Last("player");
@@ -104,8 +113,14 @@ public class RefillTests {
         Assert.Contains("liftSpeed=(90,-30) liftBoost=(90,-30)", lines.Last("player"));
     }
 
-    [Fact]
-    public void LiftboostControllerFormulasReplaceTheBoostAndTheFirstControllerStays() {
+    [Theory]
+    [InlineData("")]
+    [InlineData("LiftboostController")]
+    [InlineData("LiftboostRefill")]
+    [InlineData("LiftboostRefillWall")]
+    public void LiftboostControllerFormulasReplaceTheBoostAndTheFirstControllerStays(string lastLevel) {
+        // The level before held only this entity, so its end alone released the lift boost hook.
+        if (lastLevel != "") Maps.Play(E(lastLevel, 9, 200, ""), frames: 1);
         var lines = Maps.Play(
             E("LiftboostController", 1, 0, "\"LiftboostXNCalcExpression\": \"x * Slider('k')\", \"LiftboostYNCalcExpression\": \"if(Flag('f'), 1, y - 1)\"") + "," +
             E("LiftboostController", 2, 0, "\"LiftboostXNCalcExpression\": \"0\", \"LiftboostYNCalcExpression\": \"0\"") + "," +

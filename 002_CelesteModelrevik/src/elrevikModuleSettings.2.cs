@@ -24,9 +24,9 @@ public class elrevikModuleSettings : EverestModuleSettings
             }
             else
             {
-                // Engine.Scene may not be a level, so a missing controller simply skips the
-                // reapply.
-                DashTrailController trailController = Engine.Scene.Entities.FindFirst<DashTrailController>();
+                // A missing scene, or one that is not a level, holds no controller, which simply
+                // skips the reapply.
+                DashTrailController trailController = Engine.Scene?.Entities?.FindFirst<DashTrailController>();
                 if (trailController != null)
                 {
                     // Colors are saved before replacement so a later reset can restore them.

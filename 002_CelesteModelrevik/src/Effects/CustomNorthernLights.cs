@@ -549,6 +549,8 @@ namespace Celeste.Mod.elrevik.Effects {
             // fewer nodes than the buffer allows.
             int num = 0;
             foreach (Strand strand in this.strands) {
+                // A node count range may allow zero nodes; such a strand draws nothing.
+                if (strand.Nodes.Count == 0) continue;
                 Node node = strand.Nodes[0];
                 for (int i = 1; i < strand.Nodes.Count; i++) {
                     Node node2 = strand.Nodes[i];
@@ -908,9 +910,10 @@ namespace Celeste.Mod.elrevik.Effects {
                 Vector2 position = new Vector2(Calc.Range(Calc.Random, xMin, xMax), Calc.Range(Calc.Random, yMin, yMax));
                 float textureOffset = Calc.NextFloat(Calc.Random);
                 Color baseColor = Calc.Choose(Calc.Random, strandColors);
-                // The bound is redrawn on every check, but it never exceeds nodeMax, so a strand
-                // never holds more nodes than the vertex buffer allows for.
-                for (int i = 0; i < Calc.Range(Calc.Random, nodeMin, nodeMax + 1); i++)
+                // The count is drawn once from nodeMin to nodeMax, so a strand never holds more
+                // nodes than the vertex buffer allows for.
+                int nodeCount = Calc.Range(Calc.Random, nodeMin, nodeMax + 1);
+                for (int i = 0; i < nodeCount; i++)
                 {
                     Node node = new Node
                     {

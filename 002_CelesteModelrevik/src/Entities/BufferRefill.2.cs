@@ -197,8 +197,9 @@ namespace Celeste.Mod.elrevik.Entities {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayer(Player player) {
-            // Touch is ignored only if the player has more dashes than MaxDashCollect and, unless
-            // MaxStaminaCollect is the -1 sentinel, more stamina than it as well.
+            // Touch is ignored only if the player has more dashes than MaxDashCollect and more
+            // stamina than MaxStaminaCollect; the -1 sentinel turns the stamina check, and so the
+            // refusal, off.
             if (player.Dashes > MaxDashCollect && Math.Abs(MaxStaminaCollect - -1f) > 0.1 && player.Stamina > MaxStaminaCollect) return;
             // Never lowers the dash count; a DashRefill of 0 leaves dashes unchanged.
             player.Dashes = Math.Max(player.Dashes, DashRefill);

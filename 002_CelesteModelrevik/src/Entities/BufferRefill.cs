@@ -157,7 +157,7 @@ public class BufferRefill : Entity
     public override void Update()
     {
         base.Update();
-        if (respawnTimer > 0f)
+        if (respawnTimer > 0f || !Collidable && !oneUse)
         {
             respawnTimer -= Engine.DeltaTime;
             if (respawnTimer <= 0f)

@@ -26,9 +26,7 @@ namespace Celeste.Mod.elrevik.Entities {
             alwaysSpawn = data.Bool("alwaysSpawn", false);
             _tag = data.String("tag", "GH_deathlessberry1");
             BerryPath = data.String("sprite", "collectables/GH_silverBerry/");
-            // Both paths read the same "sprite" key, so a set value overrides the ghost default
-            // too.
-            GhostBerryPath = data.String("sprite", "collectables/GH_ghostDeathlessBerry/");
+            GhostBerryPath = data.String("ghostSprite", "collectables/GH_ghostDeathlessBerry/");
             if (!BerryPath.EndsWith("/")) BerryPath += "/";
             if (!GhostBerryPath.EndsWith("/")) GhostBerryPath += "/";
 

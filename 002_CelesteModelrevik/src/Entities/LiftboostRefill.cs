@@ -94,8 +94,8 @@ namespace Celeste.Mod.elrevik.Entities
             StaminaRefill = data.Float("StaminaRefill", 0f);
             this.FreezeFrames = data.Int("FreezeFrames", 3);
             RespawnTime = data.Float("RespawnTime", 2.5f);
-            // Any negative RespawnTime makes the pickup single-use; zero respawns at once because
-            // the timer never goes positive.
+            // Any negative RespawnTime makes the pickup single-use; zero respawns at once, since
+            // Update also respawns a spent pickup whose timer is already at zero.
             oneUse = RespawnTime < 0;
             //Particle Color
             Color baseColor = data.HexColor("ParticleColor", Calc.HexToColor("#5F8DF7"));
@@ -144,7 +144,7 @@ namespace Celeste.Mod.elrevik.Entities
             }
 
             base.Update();
-            if (this.respawnTimer > 0f) {
+            if (this.respawnTimer > 0f || !this.Collidable && !this.oneUse) {
                 this.respawnTimer = this.respawnTimer - Engine.DeltaTime;
                 if (this.respawnTimer <= 0f) {
                     this.Respawn();

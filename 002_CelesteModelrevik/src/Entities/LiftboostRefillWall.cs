@@ -147,7 +147,7 @@ namespace Celeste.Mod.elrevik.Entities
         public override void Update()
         {
             base.Update();
-            bool num = respawnTimer > 0f;
+            bool num = respawnTimer > 0f || !Collidable && !oneUse;
             if (num)
             {
                 respawnTimer -= Engine.DeltaTime;

@@ -256,6 +256,8 @@ public class ConfettiTrigger : Trigger {
 
         public override void Update() {
             base.Update();
+            // The renderer leaves the scene once every particle has run its duration and faded out.
+            bool faded = true;
             for (int i = 0; i < particles.Length; i++) {
                 Particle p = particles[i];
                 p.Position += p.Speed * Engine.DeltaTime;
@@ -278,7 +280,9 @@ public class ConfettiTrigger : Trigger {
                     p.Approach = Calc.Approach(p.Approach, options.fallOffset, Engine.DeltaTime * 16f);
                 }
                 particles[i] = p;
+                if (p.Percent < 1f) faded = false;
             }
+            if (faded) RemoveSelf();
         }
 
         public override void Render() {
