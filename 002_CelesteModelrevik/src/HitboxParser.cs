@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -41,12 +42,12 @@ namespace Celeste.Mod.elrevik
                         if (parameters.Length != 5)
                             throw new System.ArgumentException("Rectangle requires 4 values: R,width,height,x,y. Got: " + hitboxString);
 
-                        // float.Parse uses the current culture, so a decimal separator that the
-                        // culture does not accept throws FormatException.
-                        float rectWidth = float.Parse(parameters[1]);
-                        float rectHeight = float.Parse(parameters[2]);
-                        float rectX = float.Parse(parameters[3]);
-                        float rectY = float.Parse(parameters[4]);
+                        // Numbers are read with the invariant culture, so "8.5" is 8.5 whatever the
+                        // game's culture; text that is not a number throws FormatException.
+                        float rectWidth = float.Parse(parameters[1], CultureInfo.InvariantCulture);
+                        float rectHeight = float.Parse(parameters[2], CultureInfo.InvariantCulture);
+                        float rectX = float.Parse(parameters[3], CultureInfo.InvariantCulture);
+                        float rectY = float.Parse(parameters[4], CultureInfo.InvariantCulture);
 
                         colliders.Add(new Hitbox(rectWidth, rectHeight, rectX, rectY));
                         break;
@@ -58,9 +59,9 @@ namespace Celeste.Mod.elrevik
                         if (parameters.Length != 4)
                             throw new System.ArgumentException("Circle requires 3 values: C,radius,x,y. Got: " + hitboxString);
 
-                        float circleRadius = float.Parse(parameters[1]);
-                        float circleX = float.Parse(parameters[2]);
-                        float circleY = float.Parse(parameters[3]);
+                        float circleRadius = float.Parse(parameters[1], CultureInfo.InvariantCulture);
+                        float circleX = float.Parse(parameters[2], CultureInfo.InvariantCulture);
+                        float circleY = float.Parse(parameters[3], CultureInfo.InvariantCulture);
 
                         colliders.Add(new Circle(circleRadius, circleX, circleY));
                         break;

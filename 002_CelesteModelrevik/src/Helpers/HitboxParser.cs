@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Celeste.Mod.Entities;
 using Monocle;
@@ -38,12 +39,12 @@ public static class HitboxParser
                         throw new ArgumentException("Rectangle requires 4 values: R,width,height,x,y. Got: " + component);
                     }
 
-                    // float.Parse uses the current culture and throws on text that is not a
-                    // number.
-                    float width = float.Parse(attr[1]);
-                    float height = float.Parse(attr[2]);
-                    float x = float.Parse(attr[3]);
-                    float y = float.Parse(attr[4]);
+                    // float.Parse reads the invariant culture's decimal point and throws on text
+                    // that is not a number.
+                    float width = float.Parse(attr[1], CultureInfo.InvariantCulture);
+                    float height = float.Parse(attr[2], CultureInfo.InvariantCulture);
+                    float x = float.Parse(attr[3], CultureInfo.InvariantCulture);
+                    float y = float.Parse(attr[4], CultureInfo.InvariantCulture);
                     bits.Add(new Hitbox(width, height, x, y));
                     break;
 
@@ -53,9 +54,9 @@ public static class HitboxParser
                         throw new ArgumentException("Circle requires 3 values: C,radius,x,y. Got: " + component);
                     }
 
-                    float radius = float.Parse(attr[1]);
-                    float cx = float.Parse(attr[2]);
-                    float cy = float.Parse(attr[3]);
+                    float radius = float.Parse(attr[1], CultureInfo.InvariantCulture);
+                    float cx = float.Parse(attr[2], CultureInfo.InvariantCulture);
+                    float cy = float.Parse(attr[3], CultureInfo.InvariantCulture);
                     bits.Add(new Circle(radius, cx, cy));
                     break;
 

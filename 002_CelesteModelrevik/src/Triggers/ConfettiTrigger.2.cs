@@ -285,7 +285,8 @@ public class ConfettiTrigger : Trigger
         public Particle[] particles;
 
         /// <summary>
-        /// Each trigger firing creates a new renderer entity; nothing shown ever removes it.
+        /// Each trigger firing creates a new renderer entity, which removes itself once all its
+        /// particles have faded out.
         /// </summary>
         public CustomConfettiRenderer(Vector2 position, confettiOptions options)
             : base(position)
@@ -342,6 +343,7 @@ public class ConfettiTrigger : Trigger
         public override void Update()
         {
             base.Update();
+            bool faded = true;
 
             for (int i = 0; i < particles.Length; i++)
             {
@@ -367,7 +369,9 @@ public class ConfettiTrigger : Trigger
                 }
 
                 particles[i] = particle;
+                if (particle.Percent < 1f) faded = false;
             }
+            if (faded) RemoveSelf();
         }
 
         public override void Render()
