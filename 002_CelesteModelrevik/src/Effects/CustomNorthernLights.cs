@@ -214,22 +214,20 @@ namespace Celeste.Mod.elrevik.Effects {
             {
                 // Integer overloads of Calc.Range are used here, so particles start on whole
                 // pixels inside the 320x180 target and have whole-number speeds.
-                this.particles[i].Position = new Vector2((float)Calc.Range(Calc.Random, 0, 320), (float)Calc.Range(Calc.Random, 0, 180));
+                this.particles[i].Position = new Vector2(Calc.Range(Calc.Random, 0, 320), Calc.Range(Calc.Random, 0, 180));
                 this.particles[i].Speed = Calc.Range(Calc.Random, 4, 14);
                 this.particles[i].Color = Calc.Choose(Calc.Random, this.colors);
             }
 
 			// Gradient verts
-			Color color = this.gradientTop;
-            Color color2 = this.gradientBottom;
             // Vertices 0-2 and 3-5 form two triangles covering the screen; top corners take the
             // top colour and bottom corners the bottom colour, giving a vertical gradient.
-            this.gradient[0] = new VertexPositionColor(new Vector3(0f, 0f, 0f), color);
-            this.gradient[1] = new VertexPositionColor(new Vector3(320f, 0f, 0f), color);
-            this.gradient[2] = new VertexPositionColor(new Vector3(320f, 180f, 0f), color2);
-            this.gradient[3] = new VertexPositionColor(new Vector3(0f, 0f, 0f), color);
-            this.gradient[4] = new VertexPositionColor(new Vector3(320f, 180f, 0f), color2);
-            this.gradient[5] = new VertexPositionColor(new Vector3(0f, 180f, 0f), color2);
+            this.gradient[0] = new VertexPositionColor(new Vector3(0f, 0f, 0f), this.gradientTop);
+            this.gradient[1] = new VertexPositionColor(new Vector3(320f, 0f, 0f), this.gradientTop);
+            this.gradient[2] = new VertexPositionColor(new Vector3(320f, 180f, 0f), this.gradientBottom);
+            this.gradient[3] = new VertexPositionColor(new Vector3(0f, 0f, 0f), this.gradientTop);
+            this.gradient[4] = new VertexPositionColor(new Vector3(320f, 180f, 0f), this.gradientBottom);
+            this.gradient[5] = new VertexPositionColor(new Vector3(0f, 180f, 0f), this.gradientBottom);
         }
 
         /// <summary>
@@ -547,7 +545,7 @@ namespace Celeste.Mod.elrevik.Effects {
             }
             // Counts vertices written this frame; only this many are drawn, since strands can have
             // fewer nodes than the buffer allows.
-            int num = 0;
+            int vertexCount = 0;
             foreach (Strand strand in this.strands) {
                 // A node count range may allow zero nodes; such a strand draws nothing.
                 if (strand.Nodes.Count == 0) continue;
@@ -556,26 +554,26 @@ namespace Celeste.Mod.elrevik.Effects {
                     Node node2 = strand.Nodes[i];
                     // Fades in the first segments: i=1 gives 0.25, i=2 gives 0.5 and i of 4 or
                     // more gives 1.
-                    float mul = Math.Min(1f, (float)i / 4f) * this.NorthernLightsAlpha; // Multiplier for the first few nodes & NorthernLightsAlpha
+                    float mul = Math.Min(1f, i / 4f) * this.NorthernLightsAlpha; // Multiplier for the first few nodes & NorthernLightsAlpha
                     // Fades out the last segments the same way: with 40 nodes, i=39 gives 0.25 and
                     // i=36 or lower gives 1.
-                    float mul2 = Math.Min(1f, (float)(strand.Nodes.Count - i) / 4f) * this.NorthernLightsAlpha; // Multiplier for the last few nodes & NorthernLightsAlpha
+                    float mul2 = Math.Min(1f, (strand.Nodes.Count - i) / 4f) * this.NorthernLightsAlpha; // Multiplier for the last few nodes & NorthernLightsAlpha
                     // Each node sways on its own phase, so the strand ripples instead of moving as
                     // one piece.
                     float yOffset = OffsetY + MathF.Sin(node.SineOffset) * strand.MaxYMovement; // The y movement of the first node
                     float yOffset2 = OffsetY + MathF.Sin(node2.SineOffset) * strand.MaxYMovement; // The y movement of the second node
 
                     // Bottom Tris
-                    Set(ref num, node.Position.X, node.Position.Y + yOffset, node.TextureOffset, 1f, node.Color * (node.BottomAlpha * strand.Alpha * mul));
+                    Set(ref vertexCount, node.Position.X, node.Position.Y + yOffset, node.TextureOffset, 1f, node.Color * (node.BottomAlpha * strand.Alpha * mul));
                     // Texture V runs from 1 at a node's base to 0.05 at its top, while U is the
                     // node's texture offset, so the texture runs along the strand.
-                    Set(ref num, node.Position.X, node.Position.Y - node.Height + yOffset, node.TextureOffset, 0.05f, node.Color * (node.TopAlpha * strand.Alpha * mul));
-                    Set(ref num, node2.Position.X, node2.Position.Y - node2.Height + yOffset2, node2.TextureOffset, 0.05f, node2.Color * (node2.TopAlpha * strand.Alpha * mul2));
+                    Set(ref vertexCount, node.Position.X, node.Position.Y - node.Height + yOffset, node.TextureOffset, 0.05f, node.Color * (node.TopAlpha * strand.Alpha * mul));
+                    Set(ref vertexCount, node2.Position.X, node2.Position.Y - node2.Height + yOffset2, node2.TextureOffset, 0.05f, node2.Color * (node2.TopAlpha * strand.Alpha * mul2));
 
                     // Top Tris
-                    Set(ref num, node.Position.X, node.Position.Y + yOffset, node.TextureOffset, 1f, node.Color * (node.BottomAlpha * strand.Alpha * mul));
-                    Set(ref num, node2.Position.X, node2.Position.Y - node2.Height + yOffset2, node2.TextureOffset, 0.05f, node2.Color * (node2.TopAlpha * strand.Alpha * mul2));
-                    Set(ref num, node2.Position.X, node2.Position.Y + yOffset2, node2.TextureOffset, 1f, node2.Color * (node2.BottomAlpha * strand.Alpha * mul2));
+                    Set(ref vertexCount, node.Position.X, node.Position.Y + yOffset, node.TextureOffset, 1f, node.Color * (node.BottomAlpha * strand.Alpha * mul));
+                    Set(ref vertexCount, node2.Position.X, node2.Position.Y - node2.Height + yOffset2, node2.TextureOffset, 0.05f, node2.Color * (node2.TopAlpha * strand.Alpha * mul2));
+                    Set(ref vertexCount, node2.Position.X, node2.Position.Y + yOffset2, node2.TextureOffset, 1f, node2.Color * (node2.BottomAlpha * strand.Alpha * mul2));
                     // The second node of this segment becomes the first of the next, so segments
                     // share edges.
                     node = node2;
@@ -595,9 +593,9 @@ namespace Celeste.Mod.elrevik.Effects {
                 GFX.DrawVertices<VertexPositionColor>(Matrix.Identity, this.gradient, this.gradient.Length, null, null);
             }
             // Wrap sampling lets texture offsets above 1 tile the texture along long strands.
-            Engine.Graphics.GraphicsDevice.Textures[0] = (Texture)GFX.Misc[this.spritePath].Texture.Texture_Safe;
+            Engine.Graphics.GraphicsDevice.Textures[0] = GFX.Misc[this.spritePath].Texture.Texture_Safe;
             Engine.Graphics.GraphicsDevice.SamplerStates[0] = SamplerState.LinearWrap;
-            GFX.DrawVertices<VertexPositionColorTexture>(Matrix.Identity, this.verts, num, GFX.FxTexture, null);
+            GFX.DrawVertices<VertexPositionColorTexture>(Matrix.Identity, this.verts, vertexCount, GFX.FxTexture, null);
 
             // Blur the render target
             bool applyBlur = !this.displayBackground;
@@ -922,7 +920,7 @@ namespace Celeste.Mod.elrevik.Effects {
                         Height = Calc.Range(Calc.Random, heightMin, heightMax),
                         TopAlpha = Calc.Range(Calc.Random, 0.3f, 0.8f),
                         BottomAlpha = Calc.Range(Calc.Random, 0.5f, 1f),
-                        SineOffset = Calc.NextFloat(Calc.Random) * 6.28318548f,
+                        SineOffset = Calc.NextFloat(Calc.Random) * MathHelper.TwoPi,
                         Color = Color.Lerp(baseColor, Calc.Choose(Calc.Random, strandColors), Calc.Range(Calc.Random, 0f, 0.3f))
                     };
                     

@@ -85,7 +85,7 @@ public class BufferRefill : Entity
         Collider = Helpers.HitboxParser.Parse(data.String("Hitbox", "R,16,16,-8,-8"));
         Add(new PlayerCollider(OnPlayer));
         respawnTime = data.Float("RespawnTime", 2.5f);
-        oneUse = respawnTime < 0 ? true : false; // if respawnTime is negative, this is a one-use-only bufferrefill
+        oneUse = respawnTime < 0; // if respawnTime is negative, this is a one-use-only bufferrefill
         spritePath = data.String("sprite", "objects/GC_BufferRefill");
         // Frame names "outline", "idle" and "flash" are appended directly, so the path must end in
         // a slash.
@@ -112,7 +112,7 @@ public class BufferRefill : Entity
         flash.CenterOrigin();
         Add(wiggler = Wiggler.Create(1f, 4f, delegate (float v)
         {
-            sprite.Scale = (flash.Scale = Vector2.One * (float)(1.0 + v * 0.20000000298023224));
+            sprite.Scale = flash.Scale = Vector2.One * (1f + v * 0.2f);
         }));
         Add(new MirrorReflection());
         Add(bloom = new BloomPoint(0.8f, 16f));
@@ -200,7 +200,7 @@ public class BufferRefill : Entity
     public void UpdateY()
     {
         // Sine value stays within -1..1, so the crystal bobs up to 2 px either way.
-        flash.Y = (sprite.Y = (bloom.Y = sine.Value * 2f));
+        flash.Y = sprite.Y = bloom.Y = sine.Value * 2f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -244,7 +244,7 @@ public class BufferRefill : Entity
         // The freeze is over, so the extension ends here, whatever other refills updated meanwhile.
         doextend = false;
         level.Shake(0.3f);
-        sprite.Visible = (flash.Visible = false);
+        sprite.Visible = flash.Visible = false;
         if (!oneUse)
         {
             outline.Visible = true;

@@ -48,15 +48,13 @@ public class DashTrailController : Entity
         ROED = data.Bool("ResetOnEachDash", false);
         if (ROED) Add(new DashListener(OnDash));
         // Needs at least two entries: the first becomes Color, the second Color2.
-        string p1 = data.String("ParticleColors", "ffffff,#000000");
-        string[] a = p1.Split(',');
-        color1 = Calc.HexToColor(a[0]);
-        color2 = Calc.HexToColor(a[1]);
+        string[] colors = data.String("ParticleColors", "ffffff,#000000").Split(',');
+        color1 = Calc.HexToColor(colors[0]);
+        color2 = Calc.HexToColor(colors[1]);
         // Initialize with 3 colors as default
-        string pl = data.String("TrailColors", "ffffff,#000000,7d7d7d");
-        a = pl.Split(',');
+        colors = data.String("TrailColors", "ffffff,#000000,7d7d7d").Split(',');
         trailColors.Clear();
-        foreach (string c in a)
+        foreach (string c in colors)
         {
             trailColors.Add(Calc.HexToColor(c));
         }
@@ -150,7 +148,6 @@ public class DashTrailController : Entity
     internal static void ReplaceParticles(Color? color1 = null, Color? color2 = null)
     {
         if (elrevikModule.Settings.RemoveForcedDashTrail) return;
-        Color color;
         // P_DashBadB is never replaced, only restored.
         if (color1.HasValue) Player.P_DashA.Color = Player.P_DashB.Color = color1.Value;
         if (color2.HasValue) Player.P_DashA.Color2 = Player.P_DashB.Color2 = color2.Value;
@@ -178,8 +175,7 @@ public class DashTrailController : Entity
 
     internal static void SRTload(Dictionary<Type, Dictionary<string, object>> data, Level level)
     {
-        Entity dtc = level.Entities.FindFirst<DashTrailController>();
         // Reapplies the particle colours after a savestate load.
-        if (dtc != null && dtc is DashTrailController d) ReplaceParticles(d.color1, d.color2);
+        if (level.Entities.FindFirst<DashTrailController>() is DashTrailController controller) ReplaceParticles(controller.color1, controller.color2);
     }
 }

@@ -39,33 +39,25 @@ public class DeathlessBerry : Strawberry
         Golden = true;
         Collider = Helpers.HitboxParser.Parse(data.String("Hitbox", "R,14,14,-7,-7"));
         // Idle frames and collect frames, separated by ';'. Both parts must be present.
-        string loop = data.String("LoopFramesList", "0-5,0-5,0-5,0-5,0-7;7-11");
-        loops = loop.Split(';');
-        string glop = data.String("GhostLoopFramesList", "0-6,0-6,0-6,0-6,0-7;7-11");
-        ghostLoops = glop.Split(';');
+        loops = data.String("LoopFramesList", "0-5,0-5,0-5,0-5,0-7;7-11").Split(';');
+        ghostLoops = data.String("GhostLoopFramesList", "0-6,0-6,0-6,0-6,0-7;7-11").Split(';');
         alwaysSpawn = data.Bool("alwaysSpawn", false);
         _tag = data.String("tag", "GH_deathlessberry1");
         BerryPath = data.String("sprite", "collectables/GH_silverBerry/");
         GhostBerryPath = data.String("ghostSprite", "collectables/GH_ghostDeathlessBerry/");
         if (!BerryPath.EndsWith("/")) BerryPath += "/";
         if (!GhostBerryPath.EndsWith("/")) GhostBerryPath += "/";
-        string g = data.String("GlowColors", "BABBC0,#6A8497");
-        string[] s = g.Split(',');
-        Color a = Calc.HexToColor(s[0]);
-        Color b = Calc.HexToColor(s[1]);
+        string[] glowColors = data.String("GlowColors", "BABBC0,#6A8497").Split(',');
         P_SilverGlow = new ParticleType(Strawberry.P_Glow)
         {
-            Color = a,
-            Color2 = b
+            Color = Calc.HexToColor(glowColors[0]),
+            Color2 = Calc.HexToColor(glowColors[1])
         };
-        g = data.String("GhostGlowColors", "818E9E,#36585B");
-        s = g.Split(',');
-        a = Calc.HexToColor(s[0]);
-        b = Calc.HexToColor(s[1]);
+        glowColors = data.String("GhostGlowColors", "818E9E,#36585B").Split(',');
         P_SilverGhostGlow = new ParticleType(Strawberry.P_Glow)
         {
-            Color = a,
-            Color2 = b
+            Color = Calc.HexToColor(glowColors[0]),
+            Color2 = Calc.HexToColor(glowColors[1])
         };
         // Taken outside Update, so these are the vanilla values Update restores.
         P_OrigGoldGlow = Strawberry.P_GoldGlow;
@@ -86,7 +78,7 @@ public class DeathlessBerry : Strawberry
         // Drops the base class's sprites before they are replaced.
         foreach (Component item in base.Components.ToArray())
         {
-            if (item is Sprite && (Sprite)item != null)
+            if (item is Sprite)
                 item.RemoveSelf();
         }
         if (isGhostBerry) 
@@ -102,16 +94,16 @@ public class DeathlessBerry : Strawberry
         sprite.OnFrameChange = OnAnimate;
         wiggler = Wiggler.Create(0.4f, 4f, delegate (float v)
         {
-            sprite.Scale = Vector2.One * (float)(1.0 + (double)v * 0.3499999940395355);
+            sprite.Scale = Vector2.One * (1f + v * 0.35f);
         });
         Add(wiggler);
         rotateWiggler = Wiggler.Create(0.5f, 4f, delegate (float v)
         {
-            sprite.Rotation = (float)((double)v * 30.0 * (Math.PI / 180.0));
+            sprite.Rotation = MathHelper.ToRadians(v * 30f);
         });
         Add(rotateWiggler);
         // Golden is always true here, so the bloom is 0.5.
-        Add(bloom = new BloomPoint((float)((!(!base.Golden && !base.Moon && !isGhostBerry) ? 0.5 : 1.0)), 12f));
+        Add(bloom = new BloomPoint(Golden || Moon || isGhostBerry ? 0.5f : 1f, 12f));
         Add(light = new VertexLight(Color.White, 1f, 16, 24));
         Add(lightTween = light.CreatePulseTween());
         Add(deathlessSprite);

@@ -71,11 +71,10 @@ public class FlagZipper : ZipMover {
         themeKey = (themeRaw ?? "normal").ToLower();
 
         // Pick enum theme only
-        Themes themeEnum = themeKey switch {
+        theme = themeKey switch {
             "moon" => Themes.Moon,
             _ => Themes.Normal
         };
-        theme = themeEnum;
 
         Depth = -9999;
         start = Position;
@@ -354,27 +353,24 @@ public class FlagZipper : ZipMover {
             base.Render();
             Vector2 start = zip.start + new Vector2(zip.Width / 2f, zip.Height / 2f);
             Vector2 end = zip.target + new Vector2(zip.Width / 2f, zip.Height / 2f);
-            Vector2 vector = Calc.SafeNormalize(end - start);
-            Vector2 vector2 = Calc.Perpendicular(vector);
-            float num = (end - start).Length();
+            Vector2 direction = Calc.SafeNormalize(end - start);
+            Vector2 perpendicular = Calc.Perpendicular(direction);
+            float length = (end - start).Length();
+            Vector2 sideA = perpendicular * 3f;
+            Vector2 sideB = -perpendicular * 4f;
+            Draw.Line(start + sideA, end + sideA, trueLineColor);
+            Draw.Line(start + sideB, end + sideB, trueLineColor);
             // The ties along the rope scroll with percent, so they appear to slide as the block
             // moves.
-            float num2 = zip.percent * (float)Math.PI * 2f;
-            Vector2 value = vector2 * 3f;
-            Vector2 value2 = -vector2 * 4f;
-            Color color = trueLineColor;
-            Color color2 = trueLightLineColor;
-            Draw.Line(start + value, end + value, color);
-            Draw.Line(start + value2, end + value2, color);
-            float num3 = zip.percent * (float)Math.PI * 8f;
+            float scroll = zip.percent * (float)Math.PI * 8f;
             // The first tie is offset by the scroll phase modulo the 4 px spacing, so ties stay
             // evenly spaced as they shift.
-            for (float num4 = 4f - num3 % 4f; num4 < num; num4 += 4f) {
-                Vector2 vector3 = start + value + vector * num4;
-                Vector2 vector4 = end + value2 - vector * num4;
-                Vector2 vector5 = Calc.SafeNormalize(Calc.Rotate(vector, (float)Math.PI / 2f));
-                Draw.Line(vector3 + vector5, vector3 + vector * 2f + vector5, color2);
-                Draw.Line(vector4, vector4 - vector * 2f, color2);
+            for (float along = 4f - scroll % 4f; along < length; along += 4f) {
+                Vector2 tieA = start + sideA + direction * along;
+                Vector2 tieB = end + sideB - direction * along;
+                Vector2 tieOffset = Calc.SafeNormalize(Calc.Rotate(direction, (float)Math.PI / 2f));
+                Draw.Line(tieA + tieOffset, tieA + direction * 2f + tieOffset, trueLightLineColor);
+                Draw.Line(tieB, tieB - direction * 2f, trueLightLineColor);
             }
         }
     }

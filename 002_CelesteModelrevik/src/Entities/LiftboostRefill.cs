@@ -145,7 +145,7 @@ namespace Celeste.Mod.elrevik.Entities
 
             base.Update();
             if (this.respawnTimer > 0f || !this.Collidable && !this.oneUse) {
-                this.respawnTimer = this.respawnTimer - Engine.DeltaTime;
+                this.respawnTimer -= Engine.DeltaTime;
                 if (this.respawnTimer <= 0f) {
                     this.Respawn();
                 } 
@@ -179,9 +179,7 @@ namespace Celeste.Mod.elrevik.Entities
         public void UpdateY()
         {
             // Bloom, flash and sprite bob together by up to 2 pixels from the sine wave.
-            float num = this.bloom.Y = this.sine.Value * 2f;
-            this.flash.Y = num;
-            this.sprite.Y = num;
+            this.flash.Y = this.sprite.Y = this.bloom.Y = this.sine.Value * 2f;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Render()
@@ -202,7 +200,7 @@ namespace Celeste.Mod.elrevik.Entities
                 // The boost flips only against the player's horizontal intent: current speed if
                 // moving, else held input, else facing. Example: XSpeed 247 with Speed.X -90 gives
                 // -247; Speed.X 0, moveX 0, Facing right keeps +247.
-                if ((player.Speed.X != 0f && player.Speed.X * finalLB.X < 0f) || (player.moveX != 0f && player.Speed.X == 0f && finalLB.X * (float)player.moveX < 0f) || (player.moveX == 0f && player.Speed.X == 0f && finalLB.X * (float)player.Facing < 0f)) {
+                if ((player.Speed.X != 0f && player.Speed.X * finalLB.X < 0f) || (player.moveX != 0f && player.Speed.X == 0f && finalLB.X * player.moveX < 0f) || (player.moveX == 0f && player.Speed.X == 0f && finalLB.X * (float)player.Facing < 0f)) {
                     x_dir = -1f;
                 }
                 finalLB.X *= x_dir;
@@ -256,7 +254,7 @@ namespace Celeste.Mod.elrevik.Entities
             // Waits one frame so the shake and hiding happen after the freeze begins.
             yield return null;
             this.level.Shake(0.3f);
-            this.sprite.Visible = (this.flash.Visible = false);
+            this.sprite.Visible = this.flash.Visible = false;
             if(!this.oneUse)
             {this.outline.Visible = true;}
             this.Depth = 8999;
@@ -265,8 +263,8 @@ namespace Celeste.Mod.elrevik.Entities
             yield return (float)this.FreezeFrames / 60f;
             float direction = Calc.Angle(player.Speed);
             // The two bursts go out 90 degrees to either side of the player's direction of travel.
-            this.level.ParticlesFG.Emit(p_shatter, 4, Position, Vector2.One * 5f, direction - 1.5707964f);
-            this.level.ParticlesFG.Emit(p_shatter, 4, Position, Vector2.One * 5f, direction + 1.5707964f);
+            this.level.ParticlesFG.Emit(p_shatter, 4, Position, Vector2.One * 5f, direction - MathF.PI / 2f);
+            this.level.ParticlesFG.Emit(p_shatter, 4, Position, Vector2.One * 5f, direction + MathF.PI / 2f);
             SlashFx.Burst(Position, direction);
             if (this.oneUse)
             {

@@ -81,11 +81,11 @@ namespace Celeste.Mod.elrevik.Entities
             ArrowColor = data.HexColor("ArrowColor", Calc.HexToColor("ffffff"));
             FieldMode = data.Bool("FieldMode", false);
             string FCHex = data.String("FillColor", "#0510D1");
-            innerAlpha = ((FCHex.Length < 8) ? 1f : ((float)Convert.ToByte(FCHex.Substring(FCHex.Length - 2, 2), 16) / 255f));
+            innerAlpha = FCHex.Length < 8 ? 1f : Convert.ToByte(FCHex.Substring(FCHex.Length - 2, 2), 16) / 255f;
             string OCHex = data.String("OutlineColor", "#5F8DF7");
-            outerAlpha = ((OCHex.Length < 8) ? 1f : ((float)Convert.ToByte(OCHex.Substring(OCHex.Length - 2, 2), 16) / 255f));
+            outerAlpha = OCHex.Length < 8 ? 1f : Convert.ToByte(OCHex.Substring(OCHex.Length - 2, 2), 16) / 255f;
             string ACHex = data.String("ArrowColor", "FFFFFF");
-            arrowAlpha = ((ACHex.Length < 8) ? 1f : ((float)Convert.ToByte(ACHex.Substring(ACHex.Length - 2, 2), 16) / 255f));
+            arrowAlpha = ACHex.Length < 8 ? 1f : Convert.ToByte(ACHex.Substring(ACHex.Length - 2, 2), 16) / 255f;
         }
 
         public override void Added(Scene scene)
@@ -93,18 +93,16 @@ namespace Celeste.Mod.elrevik.Entities
             base.Added(scene);
             level = base.SceneAs<Level>();
             arrows.Clear();
-            Vector2 ad = Calc.SafeNormalize(LiftBoost, Vector2.One);
-            adir = ad;
+            adir = Calc.SafeNormalize(LiftBoost, Vector2.One);
             if (RedirectX && ArrowCount % 2 == 1)
             {
                 ArrowCount += 1;
             }
-            int acount = ArrowCount;
-            for (int i = 0; i < acount; i++)
+            for (int i = 0; i < ArrowCount; i++)
             {
-                float percent = (float)i / (float)acount;
+                float percent = (float)i / ArrowCount;
                 float x = percent * Width % Width;
-                float y = (float)i * 17.37f % 1 * Height;
+                float y = i * 17.37f % 1 * Height;
                 Vector2 position = new Vector2(x, y) + new Vector2(Calc.Range(Calc.Random, -3f, 3f), Calc.Range(Calc.Random, -3f, 3f));
                 position.X = Calc.Clamp(position.X, ArrowInset, Width - ArrowInset);
                 position.Y = Calc.Clamp(position.Y, ArrowInset, Height - ArrowInset);
@@ -147,20 +145,17 @@ namespace Celeste.Mod.elrevik.Entities
         public override void Update()
         {
             base.Update();
-            bool num = respawnTimer > 0f || !Collidable && !oneUse;
-            if (num)
+            if (respawnTimer > 0f || !Collidable && !oneUse)
             {
                 respawnTimer -= Engine.DeltaTime;
-                bool flag = respawnTimer <= 0f;
-                if (flag)
+                if (respawnTimer <= 0f)
                 {
                     Respawn();
                 }
             }
             else
             {
-                bool flag2 = base.Scene.OnRawInterval(0f);
-                if (flag2)
+                if (base.Scene.OnRawInterval(0f))
                 {
                     level.ParticlesFG.Emit(p_glow, 1, base.Center, new Vector2(Width / 2f, Height / 2f));
                 }
@@ -173,10 +168,10 @@ namespace Celeste.Mod.elrevik.Entities
                     Vector2 vector = adir;
                     vector.X *= arrow.Direction;
                     arrow.Position += vector * arrow.Speed * Engine.DeltaTime;
-                    float minX = 2f;
-                    float maxX = Width - 2f;
-                    float minY = 2f;
-                    float maxY = Height - 2f;
+                    float minX = ArrowInset;
+                    float maxX = Width - ArrowInset;
+                    float minY = ArrowInset;
+                    float maxY = Height - ArrowInset;
                     if (arrow.Position.X < minX)
                     {
                         arrow.Position.X = maxX;
@@ -199,8 +194,7 @@ namespace Celeste.Mod.elrevik.Entities
         }
         private void Respawn()
         {
-            bool flag = !Collidable;
-            if (flag)
+            if (!Collidable)
             {
                 Collidable = true;
                 colorStates = ColorStates.Normal;
@@ -212,34 +206,33 @@ namespace Celeste.Mod.elrevik.Entities
         public override void Render()
         {
             Camera camera = SceneAs<Level>().Camera;
-            bool flag = base.Right < camera.Left || base.Left > camera.Right || base.Bottom < camera.Top || base.Top > camera.Bottom;
-            if (!flag)
+            bool outOfView = base.Right < camera.Left || base.Left > camera.Right || base.Bottom < camera.Top || base.Top > camera.Bottom;
+            if (!outOfView)
             {
                 Color colorFill = ColorDetermine(true);
                 Color colorOutline = ColorDetermine(false);
-                bool flag2 = respawnTimer > 0f;
-                if (flag2)
+                if (respawnTimer > 0f)
                 {
                    
-                        int num = 0;
-                        float val = mod((float)base.Width, 8f);
-                        if (val != 0f)
-                        {num += (int)MathF.Floor(val / 2f); }
-                        while (num < base.Width - (float)((val == 0f) ? 0 : 8))
+                        int dash = 0;
+                        float remainder = mod(base.Width, 8f);
+                        if (remainder != 0f)
+                        {dash += (int)MathF.Floor(remainder / 2f); }
+                        while (dash < base.Width - (remainder == 0f ? 0 : 8))
                         {
-                            Draw.Line(base.TopLeft + Vector2.UnitX * (float)(num + 2), base.TopLeft + Vector2.UnitX * (float)(num + 6), colorOutline);
-                            Draw.Line(base.BottomLeft + Vector2.UnitX * (float)(num + 2), base.BottomLeft + Vector2.UnitX * (float)(num + 6), colorOutline);
-                            num += 8;
+                            Draw.Line(base.TopLeft + Vector2.UnitX * (dash + 2), base.TopLeft + Vector2.UnitX * (dash + 6), colorOutline);
+                            Draw.Line(base.BottomLeft + Vector2.UnitX * (dash + 2), base.BottomLeft + Vector2.UnitX * (dash + 6), colorOutline);
+                            dash += 8;
                         }
-                        num = 0;
-                        val = mod((float)base.Height, 8f);
-                        if (val != 0f)
-                        {num += (int)MathF.Floor(val / 2f); }
-                        while (num < base.Height - (float)((val == 0f) ? 0 : 8))
+                        dash = 0;
+                        remainder = mod(base.Height, 8f);
+                        if (remainder != 0f)
+                        {dash += (int)MathF.Floor(remainder / 2f); }
+                        while (dash < base.Height - (remainder == 0f ? 0 : 8))
                         {
-                            Draw.Line(base.TopLeft + Vector2.UnitY * (float)(num + 2), base.TopLeft + Vector2.UnitY * (float)(num + 6), colorOutline);
-                            Draw.Line(base.TopRight + Vector2.UnitY * (float)(num + 2), base.TopRight + Vector2.UnitY * (float)(num + 6), colorOutline);
-                            num += 8;
+                            Draw.Line(base.TopLeft + Vector2.UnitY * (dash + 2), base.TopLeft + Vector2.UnitY * (dash + 6), colorOutline);
+                            Draw.Line(base.TopRight + Vector2.UnitY * (dash + 2), base.TopRight + Vector2.UnitY * (dash + 6), colorOutline);
+                            dash += 8;
                         }
                          
                 }
@@ -261,7 +254,6 @@ namespace Celeste.Mod.elrevik.Entities
                             Vector2 arrowTip = position + vector * size;
                             float backSize = 3.5f;
                             float sideSize = 2.5f;
-                            Vector2 pointSize = normal * 1f;
                             Draw.Line(arrowTip, arrowTip - vector * backSize + normal * sideSize, arrowColor);
                             Draw.Line(arrowTip, arrowTip - vector * backSize - normal * sideSize, arrowColor);
                         }
@@ -274,7 +266,7 @@ namespace Celeste.Mod.elrevik.Entities
         {
             return (x % m + m) % m;
         }
-        private Color ColorDetermine(bool b)
+        private Color ColorDetermine(bool fill)
         {
             Color result;
             switch (colorStates)
@@ -283,14 +275,10 @@ namespace Celeste.Mod.elrevik.Entities
                     result = Color.White * 0f;
                     break;
                 case ColorStates.Normal:
-                    {
-                        Color fillColor = FillColor;
-                        Color outlineColor = OutlineColor;
-                        result = (b ? new Color(fillColor.R, fillColor.G, fillColor.B, fillColor.A) : new Color(outlineColor.R, outlineColor.G, outlineColor.B, outlineColor.A));
-                        break;
-                    }
+                    result = fill ? FillColor : OutlineColor;
+                    break;
                 case ColorStates.Outline:
-                    result = (b ? Color.Transparent : (new Color(128, 128, 128, 255) * 0.25f));
+                    result = fill ? Color.Transparent : new Color(128, 128, 128, 255) * 0.25f;
                     break;
                 default:
                     throw new Exception("InvalidColorState");
@@ -304,7 +292,7 @@ namespace Celeste.Mod.elrevik.Entities
             if (RedirectX)
             {
                 float x_dir = 1f;
-                if ((player.Speed.X != 0f && player.Speed.X * finalLB.X < 0f) || (player.moveX != 0f && player.Speed.X == 0f && finalLB.X * (float)player.moveX < 0f) || (player.moveX == 0f && player.Speed.X == 0f && finalLB.X * (float)player.Facing < 0f))
+                if ((player.Speed.X != 0f && player.Speed.X * finalLB.X < 0f) || (player.moveX != 0f && player.Speed.X == 0f && finalLB.X * player.moveX < 0f) || (player.moveX == 0f && player.Speed.X == 0f && finalLB.X * (float)player.Facing < 0f))
                 {
                     x_dir = -1f;
                 }
@@ -347,8 +335,7 @@ namespace Celeste.Mod.elrevik.Entities
             level.Shake(0.3f);
             Depth = 8999;
             yield return null;
-            bool flag = oneUse;
-            if (flag)
+            if (oneUse)
             {
                 RemoveSelf();
             }

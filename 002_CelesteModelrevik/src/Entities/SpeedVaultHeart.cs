@@ -413,7 +413,7 @@ public class SpeedVaultHeart : Entity
         }
         else
         {
-            if (timerTreshold > Monocle.Engine.DeltaTime)
+            if (timerTreshold > Engine.DeltaTime)
             {
                 Alarm.Set(this, timerTreshold, delegate ()
                 {

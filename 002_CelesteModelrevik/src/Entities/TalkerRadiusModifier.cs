@@ -120,7 +120,7 @@ public class TalkerRadiusModifier : Entity {
     static void FlagFunction(string name, FunctionArgs args) {
         // Names other than Flag, Slider and Counter are left unresolved here, so evaluation fails
         // and the talker is disabled.
-        if ((Engine.Scene as Level) is not Level level) { return; }
+        if (Engine.Scene is not Level level) { return; }
         if (name == "Flag") {
             string flag = Convert.ToString(args.Parameters[0].Evaluate());
             args.Result = level.Session.GetFlag(flag);
@@ -160,8 +160,7 @@ public class TalkerRadiusModifier : Entity {
         float distance = Vector2.Distance(testPosition, player.Position);
 
         if (expression is not null) {
-            bool to = EvaluateOverride(distance);
-            talker.Enabled = to;
+            talker.Enabled = EvaluateOverride(distance);
 
             return;
         }

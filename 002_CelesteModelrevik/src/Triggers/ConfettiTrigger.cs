@@ -232,7 +232,7 @@ public class ConfettiTrigger : Trigger {
             particles = new Particle[count];
             for (int i = 0; i < particles.Length; i++) {
                 Particle p = default;
-                p.Position = Position + new Vector2(Calc.Range(Calc.Random, (0f - options.startOffsetX), options.startOffsetX), Calc.Range(Calc.Random, (0f - options.startOffsetY), options.startOffsetY));
+                p.Position = Position + new Vector2(Calc.Range(Calc.Random, -options.startOffsetX, options.startOffsetX), Calc.Range(Calc.Random, -options.startOffsetY, options.startOffsetY));
                 if (options.colors != null && options.colors.Length != 0) {
                     p.Color = Calc.Choose(Calc.Random, options.colors);
                 } else {
@@ -247,7 +247,7 @@ public class ConfettiTrigger : Trigger {
                 p.Approach = 0f;
                 // Angles are centred on -π/2, which is straight up with y pointing down. The
                 // default spread of 0.5 rad is about 29° either side.
-                float angle = Calc.Range(Calc.Random, (0f - options.spread), options.spread) - (float) Math.PI / 2f;
+                float angle = Calc.Range(Calc.Random, -options.spread, options.spread) - (float) Math.PI / 2f;
                 float speed = Calc.Range(Calc.Random, options.speedRange.X, options.speedRange.Y);
                 p.Speed = Calc.AngleToVector(angle, speed);
                 particles[i] = p;

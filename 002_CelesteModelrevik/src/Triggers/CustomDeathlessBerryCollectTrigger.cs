@@ -21,9 +21,8 @@ public class CustomDeathlessBerryCollectTrigger : Trigger {
     /// </summary>
     public override void OnEnter(Player player) {
         base.OnEnter(player);
-        foreach (Follower item3 in player.Leader.Followers) {
-            Entity entity = item3.Entity;
-            if (entity is DeathlessBerry berry && (string.IsNullOrWhiteSpace(_tag) || (_tag == berry._tag) )) {
+        foreach (Follower follower in player.Leader.Followers) {
+            if (follower.Entity is DeathlessBerry berry && (string.IsNullOrWhiteSpace(_tag) || (_tag == berry._tag) )) {
                 Scene.OnEndOfFrame += () => berry.OnCollect();
             }
         }

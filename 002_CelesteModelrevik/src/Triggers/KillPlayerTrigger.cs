@@ -60,9 +60,7 @@ public class KillPlayerTrigger : Trigger {
         // Iterates backwards because LoseFollower removes entries from this list.
         for (int i = player.Leader.Followers.Count - 1; i >= 0; i--) {
             Follower follower = player.Leader.Followers[i];
-            Entity entity = follower.Entity;
-            Strawberry strawberry = entity as Strawberry;
-            if (strawberry == null || !ShouldKeep(strawberry)) continue;
+            if (follower.Entity is not Strawberry strawberry || !ShouldKeep(strawberry)) continue;
             strawberries.Add(follower);
             strawberry.ReturnHomeWhenLost = false;
             // DoNotLoad stops the room reload from spawning a second copy while this berry is held
@@ -79,22 +77,20 @@ public class KillPlayerTrigger : Trigger {
             follower.OnGainLeader += () => strawberry.RemoveTag(Tags.Global);
         }
         player.Die(Calc.SafeNormalize(player.Position - Position), false, registerDeathInStats);
-        Player entity2;
+        Player newPlayer;
         // Polls each frame until the tracker holds a player that is not dead.
         do {
             yield return null;
-            entity2 = level.Tracker.GetEntity<Player>();
-        } while (entity2 == null || entity2.Dead);
-        foreach (Follower item2 in strawberries) {
+            newPlayer = level.Tracker.GetEntity<Player>();
+        } while (newPlayer == null || newPlayer.Dead);
+        foreach (Follower follower in strawberries) {
             // Berries that are no longer in this level are skipped.
-            if (item2.Entity.Scene != level) continue;
-            item2.Entity.Active = true;
-            item2.Entity.Collidable = true;
-            entity2.Leader.GainFollower(item2);
-            Entity entity3 = item2.Entity;
-            Strawberry strawberry2 = entity3 as Strawberry;
+            if (follower.Entity.Scene != level) continue;
+            follower.Entity.Active = true;
+            follower.Entity.Collidable = true;
+            newPlayer.Leader.GainFollower(follower);
             // Clears the DoNotLoad entry so the berry is again handled like any other.
-            if (strawberry2 != null) level.Session.DoNotLoad.Remove(strawberry2.ID);
+            if (follower.Entity is Strawberry strawberry) level.Session.DoNotLoad.Remove(strawberry.ID);
         }
         RemoveTag(Tags.Global);
         RemoveSelf();
