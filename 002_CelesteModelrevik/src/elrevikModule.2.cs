@@ -22,7 +22,7 @@ public class elrevikModule : EverestModule
     public static elrevikModuleSaveData SaveData => (elrevikModuleSaveData)Instance._SaveData;
 
     internal static Hook liftBoostHook;
-    internal static float lbt;
+    internal static float liftBoostTimeLeft;
 
     public elrevikModule()
     {
@@ -57,7 +57,7 @@ public class elrevikModule : EverestModule
 
         if (LiftboostRefillWall.Exists)
         {
-            if (lbt > 0)
+            if (liftBoostTimeLeft > 0)
             {
                 float sgn;
                 // try to approximate the sign of the last x input, necessary to know how to retain boost
@@ -82,8 +82,8 @@ public class elrevikModule : EverestModule
             Expression exprX = controller.LiftboostExprX;
             Expression exprY = controller.LiftboostExprY;
 
-            exprX.Parameters["x"] = exprY.Parameters["x"] = lbt > 0 ? result.X : self.LiftSpeed.X;
-            exprX.Parameters["y"] = exprY.Parameters["y"] = lbt > 0 ? result.Y : self.LiftSpeed.Y;
+            exprX.Parameters["x"] = exprY.Parameters["x"] = liftBoostTimeLeft > 0 ? result.X : self.LiftSpeed.X;
+            exprX.Parameters["y"] = exprY.Parameters["y"] = liftBoostTimeLeft > 0 ? result.Y : self.LiftSpeed.Y;
             exprX.Parameters["px"] = exprY.Parameters["px"] = self.Speed.X;
             exprX.Parameters["py"] = exprY.Parameters["py"] = self.Speed.Y;
             exprX.Parameters["facing"] = exprY.Parameters["facing"] = self.Facing == Facings.Right ? 1 : -1;

@@ -24,7 +24,7 @@ public class elrevikModule : EverestModule {
     public static elrevikModuleSaveData SaveData => (elrevikModuleSaveData) Instance._SaveData;
 
     internal static Hook liftBoostHook;
-    internal static float lbt;
+    internal static float liftBoostTimeLeft;
 
     public elrevikModule() {
         Instance = this;
@@ -48,12 +48,13 @@ public class elrevikModule : EverestModule {
 
     /// <summary>
     /// Runs the original lift boost first and then adjusts it. The wall adjustment applies only
-    /// while lbt is positive, and the formula controller can then replace both components.
+    /// while liftBoostTimeLeft is positive, and the formula controller can then replace both
+    /// components.
     /// </summary>
     internal static Vector2 ModLiftBoost(OrigLiftBoost orig, Player self) {
         Vector2 liftBoost = orig(self);
         if (Entities.LiftboostRefillWall.Exists) {
-            if (lbt > 0) {
+            if (liftBoostTimeLeft > 0) {
                 float direction;
                 // Direction comes from held input first, then the sign of horizontal speed, then
                 // facing, so it is never zero.
@@ -78,10 +79,10 @@ public class elrevikModule : EverestModule {
         if (controller != null) {
             Expression exprX = controller.LiftboostExprX;
             Expression exprY = controller.LiftboostExprY;
-            // While lbt is positive, the formulas see the adjusted boost. Otherwise they see the
-            // raw LiftSpeed.
-            exprX.Parameters["x"] = exprY.Parameters["x"] = lbt > 0 ? liftBoost.X : self.LiftSpeed.X;
-            exprX.Parameters["y"] = exprY.Parameters["y"] = lbt > 0 ? liftBoost.Y : self.LiftSpeed.Y;
+            // While liftBoostTimeLeft is positive, the formulas see the adjusted boost. Otherwise they
+            // see the raw LiftSpeed.
+            exprX.Parameters["x"] = exprY.Parameters["x"] = liftBoostTimeLeft > 0 ? liftBoost.X : self.LiftSpeed.X;
+            exprX.Parameters["y"] = exprY.Parameters["y"] = liftBoostTimeLeft > 0 ? liftBoost.Y : self.LiftSpeed.Y;
             exprX.Parameters["px"] = exprY.Parameters["px"] = self.Speed.X;
             exprX.Parameters["py"] = exprY.Parameters["py"] = self.Speed.Y;
             exprX.Parameters["facing"] = exprY.Parameters["facing"] = self.Facing == Facings.Right ? 1 : -1;

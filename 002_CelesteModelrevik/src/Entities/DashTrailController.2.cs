@@ -30,13 +30,13 @@ namespace Celeste.Mod.elrevik.Entities
         /// particle colours after ResetColors has restored the originals.
         /// </summary>
         internal static bool RemovedLast = false;
-        private bool ROED=false;
+        private bool resetOnEachDash=false;
 
         public DashTrailController(EntityData data, Vector2 offset) {
-            ROED = data.Bool("ResetOnEachDash", false);
+            resetOnEachDash = data.Bool("ResetOnEachDash", false);
             // When ResetOnEachDash is on, each dash restarts the trail cycle from the first
             // colour.
-            if(ROED) this.Add(new DashListener(OnDash));
+            if(resetOnEachDash) this.Add(new DashListener(OnDash));
             string colors_str = data.String("ParticleColors", "ffffff,#000000");
             string[] colors_split = colors_str.Split(',');
             // ParticleColors needs at least two comma-separated entries; a "#" prefix is accepted.

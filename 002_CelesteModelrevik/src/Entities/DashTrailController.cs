@@ -40,13 +40,13 @@ public class DashTrailController : Entity
 
     internal List<Color> trailColors = new List<Color>();
 
-    private bool ROED;
+    private bool resetOnEachDash;
 
     public DashTrailController(EntityData data, Vector2 offset)
     {
         // Initialize with 1 particle color each
-        ROED = data.Bool("ResetOnEachDash", false);
-        if (ROED) Add(new DashListener(OnDash));
+        resetOnEachDash = data.Bool("ResetOnEachDash", false);
+        if (resetOnEachDash) Add(new DashListener(OnDash));
         // Needs at least two entries: the first becomes Color, the second Color2.
         string[] colors = data.String("ParticleColors", "ffffff,#000000").Split(',');
         color1 = Calc.HexToColor(colors[0]);

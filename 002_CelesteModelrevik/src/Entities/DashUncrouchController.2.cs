@@ -10,14 +10,14 @@ namespace Celeste.Mod.elrevik.Entities
     [global::Monocle.Tracked(false)]
     public class DashUncrouchController : Entity
     {
-        private bool _uog = false;
-        private bool _aud = false;
-        private bool _end = false;
+        private bool _onlyIfMidAir = false;
+        private bool _allowUpDashes = false;
+        private bool _evenNotDemo = false;
         public DashUncrouchController(EntityData data, Vector2 offset) : base(data.Position + offset)
         {
-            _uog = data.Bool("OnlyIfMidAir", true);
-            _aud = data.Bool("AllowUpDashes", false);
-            _end = data.Bool("EvenNotDemo", true);
+            _onlyIfMidAir = data.Bool("OnlyIfMidAir", true);
+            _allowUpDashes = data.Bool("AllowUpDashes", false);
+            _evenNotDemo = data.Bool("EvenNotDemo", true);
             
         }
 
@@ -26,16 +26,16 @@ namespace Celeste.Mod.elrevik.Entities
             Level lev = this.Scene as Level;
             Player player = lev?.Tracker.GetEntity<Player>();
             // With AllowUpDashes on, nothing happens while horizontal speed is exactly zero.
-            if (player == null || (_aud && player.Speed.X==0))
+            if (player == null || (_allowUpDashes && player.Speed.X==0))
             {
                 return;
             }
             // Despite its name, air is true when the player is grounded or within jump grace.
             bool air = player.jumpGraceTimer > 0 || player.OnGround();
-            if (!_uog) air = false;
+            if (!_onlyIfMidAir) air = false;
             bool demoDashed = player.demoDashed;
             // EvenNotDemo treats any ducking dash attack as a demo dash.
-            if (_end && player.Ducking && player.DashAttacking) demoDashed = true;
+            if (_evenNotDemo && player.Ducking && player.DashAttacking) demoDashed = true;
             if (!air && demoDashed)
             {
                 if (player.CanUnDuck)

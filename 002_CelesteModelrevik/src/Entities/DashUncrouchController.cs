@@ -12,31 +12,31 @@ namespace Celeste.Mod.elrevik.Entities;
 [CustomEntity("ElreVik/DashUncrouchController"), Tracked(false)]
 public class DashUncrouchController : Entity
 {
-    private bool _uog = false;
+    private bool _onlyIfMidAir = false;
 
-    private bool _aud = false;
+    private bool _allowUpDashes = false;
 
-    private bool _end = false;
+    private bool _evenNotDemo = false;
 
     public DashUncrouchController(EntityData data, Vector2 offset)
     : base(data.Position + offset)
     {
-        _uog = data.Bool("OnlyIfMidAir", true);
-        _aud = data.Bool("AllowUpDashes", false);
-        _end = data.Bool("EvenNotDemo", true);
+        _onlyIfMidAir = data.Bool("OnlyIfMidAir", true);
+        _allowUpDashes = data.Bool("AllowUpDashes", false);
+        _evenNotDemo = data.Bool("EvenNotDemo", true);
     }
     public override void Update()
     {
         Level level = Scene as Level;
         Player player =  level?.Tracker.GetEntity<Player>();
         // With AllowUpDashes, dashes with no horizontal speed are left alone.
-        if (player == null || (_aud && player.Speed.X == 0)) return;
+        if (player == null || (_allowUpDashes && player.Speed.X == 0)) return;
         // With OnlyIfMidAir, nothing happens while grounded or during jump grace.
         bool air =  player.jumpGraceTimer > 0 || player.OnGround();
-        if (!_uog) air = false;
+        if (!_onlyIfMidAir) air = false;
         bool dashed = player.demoDashed;
         // EvenNotDemo also treats a crouched dash attack as a demo dash.
-        if (_end && player.Ducking && player.DashAttacking) dashed = true;
+        if (_evenNotDemo && player.Ducking && player.DashAttacking) dashed = true;
         if (air || !dashed) return;
         if (player.CanUnDuck)
         {

@@ -84,7 +84,7 @@ public class FlagZipper : ZipMover {
         foreach (var c in Components.ToArray()) {
             if (c is Coroutine) c.RemoveSelf();
         }
-        Add(new Coroutine(Sequence2()));
+        Add(new Coroutine(FlagSequence()));
 
         Add(new LightOcclude(1f));
 
@@ -144,7 +144,7 @@ public class FlagZipper : ZipMover {
     /// Main loop: wait for the trigger, move to the far end, then either stop there in two-step
     /// mode or come back, then optionally wait for the trigger to clear.
     /// </summary>
-    private IEnumerator Sequence2() {
+    private IEnumerator FlagSequence() {
         while (true) {
             Session session = ((Level)Scene).Session;
 

@@ -117,7 +117,7 @@ namespace Celeste.Mod.elrevik.Entities
             // Marks the wall type as present even when only this pickup is placed.
             LiftboostRefillWall.Exists = true;
             // A redirect window left open by a player who died is closed when the room is rebuilt.
-            elrevikModule.lbt = 0;
+            elrevikModule.liftBoostTimeLeft = 0;
             // The LiftBoost getter hook is installed once and shared; the first entity to wake
             // creates it.
             if (elrevikModule.liftBoostHook is null) {
@@ -213,8 +213,8 @@ namespace Celeste.Mod.elrevik.Entities
             player.currentLiftSpeed = finalLB;
             player.lastLiftSpeed = finalLB;
             if(RedirectX) { 
-                // Only redirected boosts publish the remaining window to elrevikModule.lbt,
-                // counting down once per frame from LiftboostTimer.
+                // Only redirected boosts publish the remaining window to
+                // elrevikModule.liftBoostTimeLeft, counting down once per frame from LiftboostTimer.
                 player.Add(new Coroutine(this.LiftBoostCoroutine(player, finalLB, LiftboostTimer), true));
             }
             // Max, not add: dashes are raised to DashRefill but never lowered, so the default 0
@@ -233,12 +233,12 @@ namespace Celeste.Mod.elrevik.Entities
             // removes the entity instead.
             this.respawnTimer = RespawnTime;
         }
-        private IEnumerator LiftBoostCoroutine(Player player, Vector2 lb, float lbt)
+        private IEnumerator LiftBoostCoroutine(Player player, Vector2 lb, float timeLeft)
         {
-            while (lbt > 0f)
+            while (timeLeft > 0f)
             {
-                lbt -= Engine.DeltaTime;
-                elrevikModule.lbt = lbt;
+                timeLeft -= Engine.DeltaTime;
+                elrevikModule.liftBoostTimeLeft = timeLeft;
                 yield return null;
             }
             yield break;

@@ -125,7 +125,7 @@ namespace Celeste.Mod.elrevik.Entities
         {
             base.Awake(scene);
             Exists = true;
-            elrevikModule.lbt = 0;
+            elrevikModule.liftBoostTimeLeft = 0;
             if (elrevikModule.liftBoostHook is null) { 
                 MethodInfo liftboost = typeof(Player).GetProperty("LiftBoost", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetGetMethod(true); elrevikModule.liftBoostHook = new Hook(
                     liftboost,
@@ -318,12 +318,12 @@ namespace Celeste.Mod.elrevik.Entities
                 respawnTimer = RespawnTime;
             }
         }
-        private IEnumerator LiftBoostCoroutine(Player player, Vector2 lb, float lbt)
+        private IEnumerator LiftBoostCoroutine(Player player, Vector2 lb, float timeLeft)
         {
-            while (lbt > 0f)
+            while (timeLeft > 0f)
             {
-                lbt -= Engine.DeltaTime;
-                elrevikModule.lbt = lbt;
+                timeLeft -= Engine.DeltaTime;
+                elrevikModule.liftBoostTimeLeft = timeLeft;
                 yield return null;
             }
             yield break;

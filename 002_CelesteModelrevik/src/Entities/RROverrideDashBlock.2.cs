@@ -26,7 +26,7 @@ public class RROverrideDashBlock : DashBlock {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public RROverrideDashBlock(EntityData data, Vector2 offset) : base(data, offset, new EntityID(Engine.Scene.ToString(), data.ID)) {
 
-        OnDashCollide = OnDashed2;
+        OnDashCollide = OnDashedOverride;
         tileType = data.Char("tiletype", '\u0001');
         ReboundExpressionX = data.String("XSpeedNCalcExpression", "-x * 0.5");
         ReboundExpressionY = data.String("YSpeedNCalcExpression", "-120");
@@ -40,7 +40,7 @@ public class RROverrideDashBlock : DashBlock {
         base.canDash = true;
     }
 
-    private DashCollisionResults OnDashed2(Player player, Vector2 direction) {
+    private DashCollisionResults OnDashedOverride(Player player, Vector2 direction) {
         var rrc = RelativeReboundController.rrc;
         if (rrc == null) {
             rrc = new RelativeReboundController();
@@ -49,11 +49,11 @@ public class RROverrideDashBlock : DashBlock {
 
         // Overrides are written before the canDash check, so even a normal collision leaves them
         // pending for the next rebound.
-        rrc.OneUseREX = ReboundExpressionX;
-        rrc.OneUseREY = ReboundExpressionY;
-        rrc.OneUseDR = DashRefill;
-        rrc.OneUseFDC = ForceDashCount;
-        rrc.OneUseRDC = RemoveDashCooldown;
+        rrc.OneUseReboundExpressionX = ReboundExpressionX;
+        rrc.OneUseReboundExpressionY = ReboundExpressionY;
+        rrc.OneUseDashRefill = DashRefill;
+        rrc.OneUseForceDashCount = ForceDashCount;
+        rrc.OneUseRemoveDashCooldown = RemoveDashCooldown;
         if (!canDash && player.StateMachine.State != Player.StRedDash && player.StateMachine.State != Player.StSummitLaunch) {
             return DashCollisionResults.NormalCollision;
         }

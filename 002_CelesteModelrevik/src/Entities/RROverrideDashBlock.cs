@@ -31,7 +31,7 @@ public class RROverrideDashBlock : DashBlock
     public RROverrideDashBlock(EntityData data, Vector2 offset) : base(data, offset, new EntityID(Engine.Scene.ToString(), data.ID))
     {
         // This replaces DashBlock's own dash handler.
-        OnDashCollide = OnDashed2;
+        OnDashCollide = OnDashedOverride;
 
         tileType = data.Char("tiletype", '\u0001');
         ReboundExpressionX = data.String("XSpeedNCalcExpression", "-x * 0.5");
@@ -47,7 +47,7 @@ public class RROverrideDashBlock : DashBlock
         canDash = true;
     }
 
-    private DashCollisionResults OnDashed2(Player player, Vector2 direction)
+    private DashCollisionResults OnDashedOverride(Player player, Vector2 direction)
     {
         RelativeReboundController rebCont = RelativeReboundController.rrc;
         if (rebCont == null)
@@ -57,11 +57,11 @@ public class RROverrideDashBlock : DashBlock
         }
         // The overrides are staged before the canDash check, so even a normal collision leaves
         // them pending for the player's next rebound.
-        rebCont.OneUseREX = ReboundExpressionX;
-        rebCont.OneUseREY = ReboundExpressionY;
-        rebCont.OneUseDR = DashRefill;
-        rebCont.OneUseFDC = ForceDashCount;
-        rebCont.OneUseRDC = RemoveDashCooldown;
+        rebCont.OneUseReboundExpressionX = ReboundExpressionX;
+        rebCont.OneUseReboundExpressionY = ReboundExpressionY;
+        rebCont.OneUseDashRefill = DashRefill;
+        rebCont.OneUseForceDashCount = ForceDashCount;
+        rebCont.OneUseRemoveDashCooldown = RemoveDashCooldown;
 
         // A red dash or summit launch still breaks the block when canDash is false.
         if (!canDash && player.StateMachine.State != Player.StRedDash && player.StateMachine.State != Player.StSummitLaunch)

@@ -36,11 +36,11 @@ public class RelativeReboundController : Entity {
     /// One-shot overrides set by a broken block; a null or whitespace value means the controller's
     /// own setting applies.
     /// </summary>
-    internal string OneUseREX = null;
-    internal string OneUseREY = null;
-    internal int? OneUseDR = null;
-    internal bool? OneUseFDC = null;
-    internal bool? OneUseRDC = null;
+    internal string OneUseReboundExpressionX = null;
+    internal string OneUseReboundExpressionY = null;
+    internal int? OneUseDashRefill = null;
+    internal bool? OneUseForceDashCount = null;
+    internal bool? OneUseRemoveDashCooldown = null;
 
     public RelativeReboundController(EntityData data, Vector2 offset) : this(data.Position + offset) {
         ReboundExpressionX = data.String("XSpeedNCalcExpression", "-x * 0.5");
@@ -131,16 +131,16 @@ public class RelativeReboundController : Entity {
             rrc = new RelativeReboundController();
             self.Scene.Add(rrc);
         } //RRC NULL
-        var RBEX = string.IsNullOrWhiteSpace(rrc.OneUseREX) ? rrc.ReboundExpressionX : rrc.OneUseREX;
-        var RBEY = string.IsNullOrWhiteSpace(rrc.OneUseREY) ? rrc.ReboundExpressionY : rrc.OneUseREY;
-        var DR = rrc.OneUseDR == null ? rrc.DashRefill : rrc.OneUseDR.Value;
-        var FDC = rrc.OneUseFDC == null ? rrc.ForceDashCount : rrc.OneUseFDC.Value;
-        var RDC = rrc.OneUseRDC == null ? rrc.RemoveDashCooldown : rrc.OneUseRDC.Value;
+        var RBEX = string.IsNullOrWhiteSpace(rrc.OneUseReboundExpressionX) ? rrc.ReboundExpressionX : rrc.OneUseReboundExpressionX;
+        var RBEY = string.IsNullOrWhiteSpace(rrc.OneUseReboundExpressionY) ? rrc.ReboundExpressionY : rrc.OneUseReboundExpressionY;
+        var DR = rrc.OneUseDashRefill == null ? rrc.DashRefill : rrc.OneUseDashRefill.Value;
+        var FDC = rrc.OneUseForceDashCount == null ? rrc.ForceDashCount : rrc.OneUseForceDashCount.Value;
+        var RDC = rrc.OneUseRemoveDashCooldown == null ? rrc.RemoveDashCooldown : rrc.OneUseRemoveDashCooldown.Value;
 
         // Overrides are cleared before use so they apply to exactly one rebound.
-        rrc.OneUseREX = rrc.OneUseREY = null;
-        rrc.OneUseDR = null;
-        rrc.OneUseFDC = rrc.OneUseRDC = null;
+        rrc.OneUseReboundExpressionX = rrc.OneUseReboundExpressionY = null;
+        rrc.OneUseDashRefill = null;
+        rrc.OneUseForceDashCount = rrc.OneUseRemoveDashCooldown = null;
 
         // Speed is captured before orig runs, because orig replaces it; the formulas see the
         // pre-rebound velocity.

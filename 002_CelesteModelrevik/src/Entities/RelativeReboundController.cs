@@ -38,11 +38,11 @@ public class RelativeReboundController : Entity
 
     // used by block entity only
 
-    internal string OneUseREX = null;
-    internal string OneUseREY = null;
-    internal int? OneUseDR = null;
-    internal bool? OneUseFDC = null;
-    internal bool? OneUseRDC = null;
+    internal string OneUseReboundExpressionX = null;
+    internal string OneUseReboundExpressionY = null;
+    internal int? OneUseDashRefill = null;
+    internal bool? OneUseForceDashCount = null;
+    internal bool? OneUseRemoveDashCooldown = null;
 
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -151,14 +151,14 @@ public class RelativeReboundController : Entity
         // Values set by a dash block win for this one rebound and are cleared right after, so the
         // next rebound uses the controller's own settings. A blank override expression falls back
         // to the controller's expression.
-        string expX = string.IsNullOrWhiteSpace(rebCont.OneUseREX) ? rebCont.ReboundExpressionX : rebCont.OneUseREX;
-        string expY = string.IsNullOrWhiteSpace(rebCont.OneUseREY) ? rebCont.ReboundExpressionY : rebCont.OneUseREY;
-        int dashRefill = rebCont.OneUseDR == null ? rebCont.DashRefill : (int)rebCont.OneUseDR;
-        bool forceDashCount = rebCont.OneUseFDC == null ? rebCont.ForceDashCount : (bool)rebCont.OneUseFDC;
-        bool removeDashCooldown = rebCont.OneUseRDC == null ? rebCont.RemoveDashCooldown : (bool)rebCont.OneUseRDC;
-        rebCont.OneUseREX = rebCont.OneUseREY = null;
-        rebCont.OneUseDR = null;
-        rebCont.OneUseFDC = rebCont.OneUseRDC = null;
+        string expX = string.IsNullOrWhiteSpace(rebCont.OneUseReboundExpressionX) ? rebCont.ReboundExpressionX : rebCont.OneUseReboundExpressionX;
+        string expY = string.IsNullOrWhiteSpace(rebCont.OneUseReboundExpressionY) ? rebCont.ReboundExpressionY : rebCont.OneUseReboundExpressionY;
+        int dashRefill = rebCont.OneUseDashRefill ?? rebCont.DashRefill;
+        bool forceDashCount = rebCont.OneUseForceDashCount ?? rebCont.ForceDashCount;
+        bool removeDashCooldown = rebCont.OneUseRemoveDashCooldown ?? rebCont.RemoveDashCooldown;
+        rebCont.OneUseReboundExpressionX = rebCont.OneUseReboundExpressionY = null;
+        rebCont.OneUseDashRefill = null;
+        rebCont.OneUseForceDashCount = rebCont.OneUseRemoveDashCooldown = null;
 
         // Speed is captured before orig runs, because orig rewrites it and the formulas must see
         // the pre-bounce velocity.
