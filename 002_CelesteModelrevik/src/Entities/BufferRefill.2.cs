@@ -102,7 +102,7 @@ namespace Celeste.Mod.elrevik.Entities {
 
             Add(wiggler = Wiggler.Create(1f, 4f, delegate (float v) {
                 // A wiggle value of 1 scales the sprites to 1.2x.
-                sprite.Scale = flash.Scale = Vector2.One * (float)(1.0 + v * 0.2f);
+                sprite.Scale = flash.Scale = Vector2.One * (1f + v * 0.2f);
             }));
             
             Add(new MirrorReflection());

@@ -390,8 +390,8 @@ namespace Celeste.Mod.elrevik.Entities
                     return 0f;
                 }
                 float input = offset + along * 0.25f;
-                float num = (float)(Math.Sin(input) * 2.0 + Math.Sin(input * 0.25f));
-                return 1f + num * Ease.SineInOut(Calc.YoYo(along / length));
+                float wave = (float)(Math.Sin(input) * 2.0 + Math.Sin(input * 0.25f));
+                return 1f + wave * Ease.SineInOut(Calc.YoYo(along / length));
             }
 
             public bool InView(ref Rectangle view)

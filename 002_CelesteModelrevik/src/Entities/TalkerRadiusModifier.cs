@@ -126,12 +126,12 @@ public class TalkerRadiusModifier : Entity {
             args.Result = level.Session.GetFlag(flag);
         }
         else if (name == "Slider") {
-            string flag = Convert.ToString(args.Parameters[0].Evaluate());
-            args.Result = level.Session.GetSlider(flag);
+            string slider = Convert.ToString(args.Parameters[0].Evaluate());
+            args.Result = level.Session.GetSlider(slider);
         }
         else if (name == "Counter") {
-            string flag = Convert.ToString(args.Parameters[0].Evaluate());
-            args.Result = level.Session.GetCounter(flag);
+            string counter = Convert.ToString(args.Parameters[0].Evaluate());
+            args.Result = level.Session.GetCounter(counter);
         }
     }
 
