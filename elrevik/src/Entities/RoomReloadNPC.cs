@@ -103,11 +103,11 @@ public class RoomReloadNPC : CustomNPC
                 // player by intro type.
                 player.Position = playerPos;
                 
-                foreach (Follower follower2 in playerLeader.Followers) {
-                    if (follower2.Entity != null) {
-                        follower2.Entity.Position += player.Position - playerPos;
-                        follower2.Entity.RemoveTag(Tags.Global);
-                        level.Session.DoNotLoad.Remove(follower2.ParentEntityID);
+                foreach (Follower follower in playerLeader.Followers) {
+                    if (follower.Entity != null) {
+                        follower.Entity.Position += player.Position - playerPos;
+                        follower.Entity.RemoveTag(Tags.Global);
+                        level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }
             };

@@ -91,7 +91,7 @@ public class ConfettiTrigger : Trigger
 
     private bool atPlayer;
 
-    private confettiOptions co;
+    private confettiOptions options;
 
     public ConfettiTrigger(EntityData data, Vector2 offset, EntityID id)
         : base(data, offset)
@@ -109,7 +109,7 @@ public class ConfettiTrigger : Trigger
 
         // Options
 
-        co = new confettiOptions
+        options = new confettiOptions
         {
             // Colors
             colors = ParseColors(data.String("colors", "fe2074,205efe,cefe20")),
@@ -249,7 +249,7 @@ public class ConfettiTrigger : Trigger
         }
 
         // Load the custom confetti renderer
-        Scene.Add(new CustomConfettiRenderer(position, co));
+        Scene.Add(new CustomConfettiRenderer(position, options));
     }
 
     /// <summary>

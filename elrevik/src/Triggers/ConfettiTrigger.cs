@@ -25,7 +25,7 @@ public class ConfettiTrigger : Trigger {
 
     private float cooldown;
     private bool atPlayer;
-    private confettiOptions co;
+    private confettiOptions options;
 
     public ConfettiTrigger(EntityData data, Vector2 offset, EntityID id)
         : base(data, offset) {
@@ -41,7 +41,7 @@ public class ConfettiTrigger : Trigger {
         onlyOnce = cooldownTimer <= 0f;
         atPlayer = data.Bool("atPlayer");
         cooldown = 0f;
-        co = new confettiOptions {
+        options = new confettiOptions {
             colors = ParseColors(data.String("colors", "fe2074,205efe,cefe20")),
             count = data.Int("count", 30),
             durationRange = ParseRange(data.String("durationRange", "2..4"), 2f, 4f),
@@ -150,7 +150,7 @@ public class ConfettiTrigger : Trigger {
         if (playSound) {
             Audio.Play("event:/game/07_summit/checkpoint_confetti", spawnPos);
         }
-        Scene.Add(new CustomConfettiRenderer(spawnPos, co));
+        Scene.Add(new CustomConfettiRenderer(spawnPos, options));
     }
 
     /// <summary>
